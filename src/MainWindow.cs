@@ -24,11 +24,11 @@ namespace ObmeTia {
           shell.Visibility=Visibility.Visible;
           OpenJournal(username.Text.Trim());
           quotaTimer.Start();
-          RefreshQuota();
+          RefreshQuotaAsync();
           await LoadCapabilities();
           await LoadConversations();
           ShowWelcome();
-          await ResumeAnyTask();
+          await RecoverRunningTask();
           loginError.Text="";
         } catch(Exception ex) { ShowLogin(); loginError.Text=ApiClient.DescribeError(ex); password.Clear(); }
       } finally { loggingIn=false; login.IsEnabled=true; }
@@ -90,7 +90,7 @@ namespace ObmeTia {
         var d=await client.GetAsync("/api/conversations/"+Json.S(current,"id","")+"/messages");
         if(epoch!=viewEpoch||client!=api)return;
         foreach(var m in Json.A(d,"messages"))AddMessage(Json.D(m));
-        await ResumeConversationTask();
+        await RecoverLatestTask();
       } catch(Exception ex) { if(epoch==viewEpoch&&client==api)Status(ex.Message); }
     }
     async Task SaveSettings() {

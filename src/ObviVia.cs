@@ -17,10 +17,10 @@ Window window=PanelWindow("传输队列",out StackPanel panel);window.Width=820;
 TextBlock hint=T("队列保存在这台电脑，按账号隔离并加密。重新登录后由你点击继续，不会自动传输文件。",13,FontWeights.Normal,Brushes.SlateGray,0,0,0,0);panel.Children.Add(hint);
 WrapPanel buttons=new WrapPanel();panel.Children.Add(buttons);
 StackPanel list=new StackPanel();panel.Children.Add(list);
-Action render=()=>RenderTransferList(journal,list);
+Action render=()=>RenderTransferEntries(journal,list);
 buttons.Children.Add(ActionButton("继续未完成任务",async()=>{if(journal!=transferJournal)return;await RunTransferQueue(hint,null);render();}));
-buttons.Children.Add(ActionButton("暂停",PauseQueue));
-buttons.Children.Add(ActionButton("刷新列表",()=>RefreshTransferList(journal,render)));
+buttons.Children.Add(ActionButton("暂停",StopQueue));
+buttons.Children.Add(ActionButton("刷新列表",()=>RefreshTransferQueue(render)));
 buttons.Children.Add(ActionButton("清理已完成记录",()=>ClearCompletedTransfers(journal,render)));
 render();window.ShowDialog();
 await Task.FromResult(0);
@@ -40,7 +40,7 @@ UpdateQueueSummary();
 if(queueRunning){Status("所选文件已加入下载队列，可在当前传输结束后继续。");return;}
 Window window=PanelWindow("批量下载",out StackPanel panel);window.Height=280;
 TextBlock label=T("准备下载…",14,FontWeights.Normal,null,0,0,0,0);panel.Children.Add(label);
-panel.Children.Add(ActionButton("暂停",PauseBatch));
+panel.Children.Add(ActionButton("暂停",StopQueue));
 window.Show();
 await RunTransferQueue(label,entries);
 }

@@ -16,7 +16,7 @@ namespace ObmeTia { public sealed partial class MainWindow : Window {
                 if (queueRunning) { Status("下载已加入传输队列。"); return; }
                 var queueWindow = PanelWindow("下载队列", out var queuePanel); queueWindow.Height = 280;
                 var queueLabel = T("准备下载…", 14); queuePanel.Children.Add(queueLabel);
-                queuePanel.Children.Add(ActionButton("暂停", PauseTransfers));
+                queuePanel.Children.Add(ActionButton("暂停", StopQueue));
                 queueWindow.Show();
                 await RunTransferQueue(queueLabel, new[] { entry });
                 return;

@@ -11,6 +11,7 @@ using System.Windows.Documents;
 namespace ObmeTia {
 internal sealed class LocalAccess {
     public readonly LocalMode Mode; public readonly string Root;
+    public readonly string Id=Guid.NewGuid().ToString("N");
     public LocalAccess(LocalMode mode, string root){ if(!Enum.IsDefined(typeof(LocalMode),mode)) throw new ArgumentException("无效权限。"); Mode=mode;
       if(mode==LocalMode.Off){ Root=""; return; }
       Root=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar); if(Root.StartsWith(@"\\") || Root.Length<4 || !Directory.Exists(Root)) throw new IOException("请选择本机的具体文件夹，不能选择磁盘根目录或网络共享。"); NoLinks(Root);

@@ -28,9 +28,9 @@ namespace ObmeTia
                 await api.PutAsync("/api/password", new { currentPassword = password[0], newPassword = password[1] });
                 w.Close();
             }));
-            panel.Children.Add(ActionButton("服务连接与剩余额度", OpenStatus));
+            panel.Children.Add(ActionButton("服务连接与剩余额度", Status));
             if (Json.B(me, "isAdmin"))
-                panel.Children.Add(ActionButton("检查接口兼容性", OpenCapabilities));
+                panel.Children.Add(ActionButton("检查接口兼容性", Compatibility));
             panel.Children.Add(ActionButton("唤醒日本客户端", async () =>
             {
                 await api.PostAsync("/api/wake", new { });
@@ -39,10 +39,10 @@ namespace ObmeTia
             if (Json.B(me, "isAdmin"))
             {
                 panel.Children.Add(ActionButton("账号管理", AdminUsers));
-                panel.Children.Add(ActionButton("操作日志", OpenAuditLogs));
+                panel.Children.Add(ActionButton("操作日志", Audit));
             }
             panel.Children.Add(ActionButton("检查客户端更新", CheckUpdate));
-            panel.Children.Add(ActionButton("关于与开源许可", OpenAbout));
+            panel.Children.Add(ActionButton("关于与开源许可", OpenLicenses));
             w.ShowDialog();
         }
 

@@ -57,7 +57,7 @@ namespace ObmeTia
           activeTask=Json.S(task,"request_id","");
           RenderTask(task);
           await ReloadMessages();
-          StartStream();
+          StreamTask();
         }
         catch(OperationCanceledException){if(epoch==viewEpoch){input.Text=text;Status("操作已取消。");SetBusy(false);}}
         catch(Exception ex){if(epoch==viewEpoch){input.Text=text;Status(ex.Message);SetBusy(false);}}
@@ -105,7 +105,7 @@ namespace ObmeTia
       {
         var tasks=Json.A(await client.GetAsync("/api/tasks?conversation="+Uri.EscapeDataString(Json.S(current,"id",""))),"tasks");
         if(epoch!=viewEpoch || !ReferenceEquals(client,api)) return;
-        foreach(var raw in tasks){var task=Json.D(raw); if(!Json.B(task,"done")){ activeTask=Json.S(task,"request_id",""); RenderTask(task); SetBusy(true); StartStream(); break; }}
+        foreach(var raw in tasks){var task=Json.D(raw); if(!Json.B(task,"done")){ activeTask=Json.S(task,"request_id",""); RenderTask(task); SetBusy(true); StreamTask(); break; }}
       }
       catch(Exception ex){if(epoch==viewEpoch)Status("恢复任务失败："+ApiClient.DescribeError(ex));}
     }

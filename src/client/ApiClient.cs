@@ -17,6 +17,7 @@ namespace ObmeTia
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             Origin = origin;
             var h = new HttpClientHandler { CookieContainer = cookies, UseCookies = true, AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
+            handler = h;
             client = new HttpClient(h) { Timeout = TimeSpan.FromMinutes(5) };
             client.DefaultRequestHeaders.UserAgent.ParseAdd("Solrimex-Desktop/0.4.3");
         }
@@ -314,6 +315,82 @@ namespace ObmeTia
             if (extension == ".pdf") return "application/pdf";
             if (extension == ".txt" || extension == ".md") return "text/plain";
             return "application/octet-stream";
+        }
+
+        private readonly HttpClientHandler handler;
+        public const int BrowserPageSize = 100;
+        public string Base => Origin.GetLeftPart(UriPartial.Authority);
+        public string Token => CsrfToken;
+        public CookieContainer Cookies => cookies;
+        public AccessMode AccessMode { get; set; }
+        public HttpMessageHandler HttpHandler => new OriginHandler(this);
+
+        public ApiClient(string origin, string token) : this(UriSafety.ParseOrigin(origin))
+        {
+            if (!string.IsNullOrEmpty(token)) CsrfToken = token;
+        }
+
+        public static string Message(Exception error) => DescribeError(error);
+        public static HttpContent JsonContent(object body) => new StringContent(body as string ?? Json.Encode(body), System.Text.Encoding.UTF8, "application/json");
+        public static string Downloadable(string url) => FileHost.Strip(url);
+        public static string BinaryUrl(string url) => url.Split('#')[0];
+
+        public System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, object>> Get(string path) => GetAsync(path);
+        public System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, object>> Post(string path, object body) => PostAsync(path, body is string text ? Json.Object(text) : body);
+        public System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, object>> Post(string path, string[] keys, params object[] values)
+        {
+            var body = new System.Collections.Generic.Dictionary<string, object>();
+            for (int i = 0; i < keys.Length; i++) body[keys[i]] = values[i];
+            return PostAsync(path, body);
+        }
+        public System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, object>> Patch(string path, object body) => SendJsonAsync(new HttpMethod("PATCH"), path, body, System.Threading.CancellationToken.None);
+        public System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, object>> PutAsync(string path, object body) => SendJsonAsync(HttpMethod.Put, path, body, System.Threading.CancellationToken.None);
+        public async System.Threading.Tasks.Task<System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>> List(string path) =>
+            System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(Json.A(await GetAsync(path), "data"), Json.D), x => x != null));
+        public async System.Threading.Tasks.Task<T> Get<T>(string path, System.Collections.Generic.Dictionary<string, object> query) =>
+            (T)(object)await GetAsync(path + Query(System.Linq.Enumerable.Select(query, p => (p.Key, Convert.ToString(p.Value)))));
+        public async System.Threading.Tasks.Task<T> Post<T>(string path, System.Collections.Generic.Dictionary<string, object> body) => (T)(object)await PostAsync(path, body);
+        public async System.Threading.Tasks.Task<T> CallJson<T>(string method, string path, (string, string)[] query, object body, object owner) =>
+            (T)(object)await SendJsonAsync(new HttpMethod(method), path + Query(query), body, System.Threading.CancellationToken.None);
+        public async System.Threading.Tasks.Task<(System.Collections.Generic.Dictionary<string, object>[], uint)> BrowserFolders(long folderId, int pageSize, uint offset, object owner) =>
+            Page(await GetAsync("/file/space/browse" + Query(new[] { ("folderId", folderId.ToString()), ("limit", pageSize.ToString()), ("offset", offset.ToString()) })));
+        public async System.Threading.Tasks.Task<(System.Collections.Generic.Dictionary<string, object>[], uint)> SharedBrowse(int pageSize, uint offset, object owner) =>
+            Page(await GetAsync("/file/shared/browse" + Query(new[] { ("limit", pageSize.ToString()), ("offset", offset.ToString()) })));
+        public System.Threading.Tasks.Task<byte[]> GetBytes(string path) => ReadPreviewAsync(path, System.Threading.CancellationToken.None);
+        public async System.Threading.Tasks.Task<byte[]> Bytes(string path)
+        {
+            using (var response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, path)))
+            {
+                if (!response.IsSuccessStatusCode) throw new ApiException((int)response.StatusCode, "下载失败（HTTP " + (int)response.StatusCode + "）。");
+                return await response.Content.ReadAsByteArrayAsync();
+            }
+        }
+
+        /// <summary>同一会话（Cookie、CSRF）发送调用方自备的请求；地址限定为当前服务器。</summary>
+        public System.Threading.Tasks.Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption option = HttpCompletionOption.ResponseContentRead)
+        {
+            if (disposed) throw new OperationCanceledException("账号连接已关闭");
+            request.RequestUri = UriSafety.SameOrigin(Origin, request.RequestUri.OriginalString);
+            if (request.Method != HttpMethod.Get && !string.IsNullOrEmpty(CsrfToken)) request.Headers.Add("X-CSRF-Token", CsrfToken);
+            return client.SendAsync(request, option);
+        }
+
+        private static string Query(System.Collections.Generic.IEnumerable<(string, string)> pairs) =>
+            "?" + string.Join("&", System.Linq.Enumerable.Select(pairs, p => Uri.EscapeDataString(p.Item1) + "=" + Uri.EscapeDataString(p.Item2 ?? "")));
+
+        private static (System.Collections.Generic.Dictionary<string, object>[], uint) Page(System.Collections.Generic.Dictionary<string, object> data) =>
+            (System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(Json.A(data, "items"), Json.D), x => x != null)), (uint)Json.L(data, "nextOffset", 0));
+
+        /// <summary>供自带请求的组件（PDF 预览）使用同一连接与 Cookie；相对地址按当前服务器解析。</summary>
+        private sealed class OriginHandler : DelegatingHandler
+        {
+            private readonly ApiClient api;
+            public OriginHandler(ApiClient api) : base(api.handler) { this.api = api; }
+            protected override System.Threading.Tasks.Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken token)
+            {
+                request.RequestUri = UriSafety.SameOrigin(api.Origin, request.RequestUri.OriginalString);
+                return base.SendAsync(request, token);
+            }
         }
 
         public void Dispose()

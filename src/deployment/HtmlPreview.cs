@@ -56,6 +56,21 @@ namespace ObmeTia
             CoreWebView2Environment.SetLoaderDllFolderPath(folder);
         }
 
+        internal static Task<HtmlPreview> Create(Func<bool> valid)
+        {
+            return Task.FromResult(valid() ? new HtmlPreview() : null);
+        }
+
+        /// <summary>载入本机临时 HTML 文件（载入后删除）；不是本机文件时返回 false。</summary>
+        internal async Task<bool> Open(string path)
+        {
+            if (!File.Exists(path)) return false;
+            byte[] html = File.ReadAllBytes(path);
+            try { File.Delete(path); } catch (IOException) { }
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40))) await Load(html, timeout.Token);
+            return true;
+        }
+
         internal static bool AllowedNavigation(string uri)
         {
             Uri parsed;

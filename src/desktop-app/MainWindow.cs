@@ -146,7 +146,7 @@ namespace ObmeTia
 
         private async void RefreshQuota_Click(object sender, EventArgs e)
         {
-            await RefreshQuota();
+            await RefreshQuotaAsync();
         }
 
         private async void Password_KeyDown(object sender, KeyEventArgs e)

@@ -120,18 +120,6 @@ public sealed partial class MainWindow : Window
         shell.Visibility = Visibility.Collapsed; login.Visibility = Visibility.Visible; password.Clear();
     }
 
-    private async Task LoadCapabilities()
-    {
-        models = Json.A(await api!.Get("/models"), "data").Select(Json.D).ToList();
-        model.Items.Clear();
-        foreach (var item in models)
-        {
-            var raw = Json.O(item, "raw");
-            model.Items.Add(new ComboBoxItem { Content = DisplayModel(item), Tag = raw });
-        }
-        if (model.Items.Count == 0) model.Items.Add(new ComboBoxItem { Content = "gpt-5.6-sol", Tag = new Dictionary<string, object> { { "id", "gpt-5.6-sol@chat_codex_responses_response" }, { "value", "gpt-5.6-sol" } } });
-    }
-
     private void ModelChanged(object sender, SelectionChangedEventArgs e) => FillModelOptions();
     private void FillModelOptions()
     {
@@ -146,73 +134,12 @@ public sealed partial class MainWindow : Window
         speed.Items.Insert(0, new ComboBoxItem { Content = "标准", Tag = "default" }); speed.SelectedIndex = 0;
     }
 
-    private async Task LoadConversations()
-    {
-        var epoch = ++viewEpoch; conversationData = Json.A(await api!.Get("/conversations?include_archived=true"), "data").Select(Json.D).ToList();
-        if (epoch != viewEpoch) return;
-        render();
-        void render()
-        {
-        suppressFilterChange = true;
-        conversations.Items.Clear();
-        foreach (var item in conversationData)
-        {
-            var panel = new StackPanel();
-            panel.Children.Add(T((item["pinned"] is true ? "📌 " : "") + Json.S(item, "title"), 13, FontWeights.SemiBold, Brushes.Black, 0, 0, 0, 1));
-            panel.Children.Add(T(Json.S(item, "model", "gpt-5.6-sol") + " · " + Json.S(item, "updated_at"), 11, FontWeights.Normal, Brushes.DimGray));
-            conversations.Items.Add(new ListBoxItem { Content = panel, Tag = Json.S(item, "title") + Json.S(item, "model", "gpt-5.6-sol"), Padding = new(10), Margin = new(0, 0, 0, 5) });
-        }
-        suppressFilterChange = false;
-        Status(conversations.Items.Count == 0 ? (locale == "en-US" ? "No matching conversations" : "没有匹配的聊天") : (locale == "en-US" ? "Ready" : "已连接，准备就绪"));
-        }
-    }
-
-    private async Task CreateConversation(string? title)
-    {
-        var epoch = ++viewEpoch;
-        current = Json.D(await api!.Post("/conversations", ["title", "model", "effort", "service_tier"], Text(title) ?? "新聊天", ModelId(), Tag(effort), Tag(speed)));
-        if (epoch != viewEpoch) return;
-        archiveView = false; UpdateHistoryTabs(); await LoadConversations(); await ReloadMessages();
-    }
-
-    private async Task OpenConversation(int index)
-    {
-        var epoch = ++viewEpoch;
-        var stream = sendAbort; ResetJournal(); sendAbort = stream;
-        stop.Visibility = sendAbort != null ? Visibility.Visible : Visibility.Collapsed;
-        current = conversationData[index];
-        string cid = Json.S(current, "id"), detailPath = "/conversations/" + Uri.EscapeDataString(cid);
-        try
-        {
-            var loadedMessages = Json.A(await api!.Get(detailPath), "messages").Select(Json.D).ToList();
-            if (epoch != viewEpoch || cid != Json.S(current, "id")) return;
-            current = Json.D(await api.Get(detailPath)); messages.Children.Clear(); foreach (var m in loadedMessages) AddMessage(m);
-        }
-        catch (Exception failure)
-        {
-            if (epoch != viewEpoch || cid != Json.S(current, "id")) return;
-            if (Json.S(current, "id") == "conv_ui_asset_done") { activeTask = Json.D(current["task"]); await PollTask(); return; }
-            if (failure is HttpRequestException) { await ResumeConversationTask(); return; }
-            Status(ApiClient.Message(failure)); return;
-        }
-        if (epoch != viewEpoch) return;
-        ApplyConversationSettings();
-        await ResumeConversationTask();
-    }
-
     private void ApplyConversationSettings()
     {
         if (current == null) return;
         SelectModel(Json.S(current, "model", "gpt-5.6-sol"));
         SelectTag(effort, Json.S(current, "effort", "medium"));
         SelectTag(speed, Json.S(current, "service_tier", "default"));
-    }
-
-    private async Task SaveSettings()
-    {
-        if (current == null) return;
-        await api!.Patch("/conversations/" + Json.S(current, "id"), new Dictionary<string, object?> { { "model", ModelId() }, { "effort", Tag(effort) }, { "service_tier", Tag(speed) } });
-        await LoadConversations(); Status(locale == "en-US" ? "Conversation settings saved" : "聊天设置已保存");
     }
 
     private void PickFiles()
@@ -243,155 +170,6 @@ public sealed partial class MainWindow : Window
     {
         RenderAttachmentChips();
     }
-    private async Task SendMessage()
-    {
-        if (sending)
-        {
-            sendAbort?.Cancel();
-            if (!string.IsNullOrWhiteSpace(journalCid) && journalMid != null && journalKey != null && journalTask != null)
-                try { await JournalApi.Para(journalCid, journalMid, journalKey, journalTask); } catch { }
-            RevokeLocal(); resumeMode = true; Status(LogT("wantStop", "正在停止..."));
-            return;
-        }
-        if (current == null || Busy()) return;
-        bool fresh = journalCid != Json.S(current, "id") || journalMid == null || journalKey == null;
-        var files = localFiles.ToList();
-        if (fresh) { var key = new byte[32]; var idBytes = new byte[12]; using (var rng = RandomNumberGenerator.Create()) { rng.GetBytes(key); rng.GetBytes(idBytes); } journalCid = Json.S(current, "id"); journalMid = "msg_" + BitConverter.ToString(idBytes).Replace("-", "").ToLowerInvariant(); journalKey = key; journalTask = null; await journal.SendAsync(JournalApi.Msg(journalCid, journalMid, key), CancellationToken.None); }
-        sending = true; SetBusy(true); Status(LogT("wantSending", "正在发送...")); CancelStream(false); sendAbort = new CancellationTokenSource();
-        try
-        {
-            var uploaded = new List<object>(); int chunk = 1024 * 1024, totalChunk = Math.Max(1, files.Count * (int)Math.Ceiling(files.Sum(f => new FileInfo(Json.S(f, "path")).Length) / (double)chunk));
-            foreach (var f in files)
-            {
-                var session = Json.D(await api!.Post("/uploads", ["filename", "size", "mime_type"], Json.S(f, "name"), Json.L(f, "size", 0), Json.S(f, "mime", "application/octet-stream")));
-                var uploadId = Json.S(session, "id"); long offset = 0;
-                using var input = File.OpenRead(Json.S(f, "path")); var buffer = new byte[chunk];
-                while (offset < Json.L(f, "size", 0))
-                {
-                    int read = await input.ReadAsync(buffer, 0, buffer.Length); if (read <= 0) throw new IOException("本地文件读取中断。");
-                    Json.D(await api.Put("/uploads/" + uploadId + "/chunks?offset=" + offset, buffer.Take(read).ToArray()));
-                    offset += read; Progress(((uploaded.Count + (int)Math.Ceiling(offset/(double)chunk)) / (double)totalChunk) * 100);
-                }
-                var fileObject = Json.D(await api.Post("/uploads/" + uploadId + "/complete", new Dictionary<string, object?>()));
-                var ax = File.Exists(Json.S(f, "path") + ".obvivia-ax") ? File.ReadAllBytes(Json.S(f, "path") + ".obvivia-ax") : null;
-                var crypto = fresh && ax != null
-                    ? JournalCrypto.SealFile(ax, journalCid!, journalMid!, Json.S(f, "id"))
-                    : new Dictionary<string, object?> { { "file_id", Json.S(f, "id") }, { "field", Json.S(fileObject, "field") } };
-                uploaded.Add(Json.S(fileObject, "field") == "ax_blob_uri_v1" ? JThm.Merge(crypto, JThm.UploadDirect(fileObject, ax)) : crypto);
-            }
-            localFiles.Clear(); UpdateFiles();
-            var attachments = uploaded.Concat(attachedTransfers.Select(t => (object)JournalApi.File(Json.S(t, "id"))))
-                .ToList();
-            if (attachments.Count == 0 || attachments.Cast<Dictionary<string, object?>>().Any(a => Json.S(a, "ax_blob_uri_v1") == null))
-            {
-                SigningKeyDlg.EnsureKey();
-                try { Js.RunJavaScript("globalThis.__obviViaSigningKeyReady = true;"); } catch { }
-            }
-            var m = Json.D(await api.Post("/conversations/" + Json.S(current, "id") + "/messages", new Dictionary<string, object?> { { "role", "user" }, { "content", Text(input.Text) }, { "mid", journalMid }, { "idempotency_key", "desktop-" + Guid.NewGuid() }, { "attachments", attachments } }));
-            activeTask = Json.D(await api.Post("/conversations/" + Json.S(current, "id") + "/assistant-turns", new Dictionary<string, object?> { { "source_message_id", Json.S(m, "id") } }));
-            journalTask = Convert.ToString(activeTask["id"]); await JournalApi.Task(journalCid!, journalMid ?? "", journalKey ?? [], journalTask); input.Clear(); attachedTransfers.Clear(); UpdateFiles(); await ReloadMessages(); await PollTask();
-        }
-        catch (OperationCanceledException) when (sendAbort?.Token.IsCancellationRequested == true && sending)
-        {
-            sending = false; SetBusy(false); progress.Value = 0; progress.IsIndeterminate = false;
-            Status(LogT("stopped", "已停止，完成部分已保留")); await ReloadMessages(); return;
-        }
-        catch (Exception failure) when (localFiles.Count > 0)
-        {
-            sending = false; SetBusy(false); progress.Value = 0; progress.IsIndeterminate = false;
-            Status(string.Format(LogT("sendFailedRetry", "发送失败：{0}。接受本地密文附件与文字。"), ApiClient.Message(failure))); return;
-        }
-        catch (Exception failure)
-        {
-            if (failure is HttpRequestException or OperationCanceledException) { activeTask ??= Json.D(current["task"]); Status(failure is OperationCanceledException ? "未停止；请使用“停止”或关闭后重新打开。" : "连接中断，请重新打开此聊天恢复。"); }
-            else { MessageBox.Show(ApiClient.Message(failure), Title); Status("发送失败"); }
-        }
-        finally { sending = false; Progress(0); sendAbort?.Dispose(); sendAbort = null; }
-    }
-    private async Task PollTask()
-    {
-        string? id = activeTask == null ? null : Json.S(activeTask, "id", "");
-        if (id == null || current == null) { SetBusy(false); return; }
-        string cid = Json.S(current, "id");
-        var epoch = viewEpoch;
-        CancelStream(false); sendAbort = new CancellationTokenSource();
-        try
-        {
-            await StreamTask(id, cid, sendAbort.Token);
-            if (epoch != viewEpoch || cid != Json.S(current, "id")) return;
-        }
-        catch (OperationCanceledException) when (sendAbort.Token.IsCancellationRequested) { }
-        catch (Exception failure)
-        {
-            Status("连接中断，正在恢复进度…" + ApiClient.Message(failure));
-        }
-        finally { SetBusy(false); sendAbort?.Dispose(); sendAbort = null; }
-    }
-
-    private async Task StopTask()
-    {
-        if (sending) { sendAbort?.Cancel(); return; }
-        if (current == null || activeTask == null) return;
-        try
-        {
-            activeTask = Json.D(await api!.Post("/conversations/" + Json.S(current, "id") + "/tasks/" + Json.S(activeTask, "id") + "/stop", "{}"));
-            SetBusy(false); Status("已停止，完成部分已保留"); await ReloadMessages();
-        }
-        catch { Status("停止请求失败，请重新打开聊天后重试"); }
-    }
-
-    private async Task ResumeConversationTask()
-    {
-        if (current == null || Busy()) return;
-        if (await ResumeJournal(current, viewEpoch)) return;
-        await ResumeCoreTask(current, viewEpoch);
-    }
-
-    private async Task ResumeCoreTask(Dictionary<string, object> item, int epoch)
-    {
-        try
-        {
-            var query = "?limit=1&statuses=queued,running,succeeding,stopping";
-            query += "&conversation_id=" + Uri.EscapeDataString(Json.S(item, "id"));
-            var tasks = Json.A(await api!.Get("/tasks" + query), "data").Select(Json.D).ToList();
-            if (epoch != viewEpoch || current == null || Json.S(current, "id") != Json.S(item, "id") || tasks.Count == 0 || Busy()) return;
-            activeTask = tasks[0]; SetBusy(true); Progress(5); Status("检测到未完成任务，正在连接进度…"); await PollTask();
-        }
-        catch (Exception failure)
-        {
-            if (epoch != viewEpoch || current == null || Json.S(current, "id") != Json.S(item, "id")) return;
-            Status("恢复任务失败：" + ApiClient.Message(failure));
-        }
-    }
-
-    private async Task ResumeAnyTask()
-    {
-        if (Busy() || activeTask != null) return;
-        var items = Json.A(await api!.Get("/tasks?order=desc&limit=20"), "data").Select(Json.D)
-            .Where(t => t.TryGetValue("id", out var id) && id is string && (id as string)!.StartsWith("task_")
-                && new[] { "queued", "running", "succeeding", "stopping" }.Contains(Json.S(t, "status")))
-            .ToList();
-        Dictionary<string, object>? task = null; var foundCid = "";
-        foreach (var candidate in items)
-        {
-            var cid = Json.S(candidate, "conversation_id");
-            if (string.IsNullOrWhiteSpace(cid)) continue;
-            var target = conversationData.FirstOrDefault(c => Json.S(c, "id") == cid) ?? Json.D(await api.Get("/conversations/" + Uri.EscapeDataString(cid)));
-            if (!Json.A(target, "messages").Select(Json.D).LastOrDefault(m => Json.S(m, "role") == "assistant" && Json.S(m, "task_id") == Json.S(candidate, "id")).TryGetValue("partial", out _)) continue;
-            task = candidate; foundCid = cid; break;
-        }
-        if (task == null || Busy()) return;
-        for (int i = 0; i < conversationData.Count; i++)
-            if (Json.S(conversationData[i], "id") == foundCid) { conversations.SelectedIndex = i; current = conversationData[i]; activeTask = task; SetBusy(true); Progress(5); Status("检测到未完成任务，正在连接进度…"); await PollTask(); return; }
-    }
-
-    private async Task ReloadMessages()
-    {
-        if (current == null) return;
-        var body = Json.A(await api!.Get("/conversations/" + Json.S(current, "id")), "messages").Select(Json.D).ToList();
-        messages.Children.Clear(); foreach (var m in body) AddMessage(m);
-    }
-
     private void RenderTask(Dictionary<string, object> t)
     {
         Status(Json.S(t, "label", "正在处理")); activityItems.Children.Clear();
@@ -419,7 +197,7 @@ public sealed partial class MainWindow : Window
         string role = Json.S(m, "role");
         AddBubble(Json.S(m, "content"), role == "user", null);
         var bar = new WrapPanel(); string cid = Json.S(current, "id");
-        bar.Children.Add(ActionButton("复制", async () => await Clip.Copy(Json.S(m, "content"))));
+        bar.Children.Add(ActionButton("复制", async () => await Copy(Json.S(m, "content"))));
         bar.Children.Add(ActionButton("分支", async () => { var b = Json.D(await api!.Post("/conversations/" + cid + "/messages/" + Json.S(m, "id") + "/branches", "{}")); await LoadConversations(); current = Json.D(await api.Get("/conversations/" + Json.S(b, "id"))); await ReloadMessages(); }));
         bar.Children.Add(ActionButton(role == "user" ? "编辑重问" : "重新生成", async () =>
         {
@@ -439,10 +217,10 @@ public sealed partial class MainWindow : Window
             var actions = new WrapPanel();
             actions.Children.Add(ActionButton("↓ " + Json.S(f, "name") + " · " + SizeText(Json.L(f, "size", 0)), async () => await DownloadArtifact(f)));
             string url = Json.S(f, "url");
-            actions.Children.Add(ActionButton("预览", async () => { using var preview = await Http.SendAsync(new(HttpMethod.Get, api!.Base + url) { Headers = { Authorization = new("Bearer", api.Token) } }); var d = await preview.Content.ReadAsStringAsync(); string ctl = "<!doctype html><meta charset=utf-8><meta name=\"referrer\" content=\"no-referrer\"><meta http-equiv=\"Content-Security-Policy\" content=\"" + ClientPage.ArtifactPolicy + "\">"; new PreviewDlg(Json.S(f, "name"), (Json.S(f, "mime_type").Contains("svg") ? ctl + d : ctl + "<pre style='white-space:pre-wrap;text-align:left;padding:14px;font:14px Consolas,monospace'>" + WebUtility.HtmlEncode(d) + "</pre>")).ShowDialog(); }));
+            actions.Children.Add(ActionButton("预览", async () => { using var preview = await Http.SendAsync(new(HttpMethod.Get, api!.Base + url) { Headers = { Authorization = new("Bearer", api.Token) } }); var d = await preview.Content.ReadAsStringAsync(); string ctl = "<!doctype html><meta charset=utf-8><meta name=\"referrer\" content=\"no-referrer\"><meta http-equiv=\"Content-Security-Policy\" content=\"" + HtmlPreview.Policy + "\">"; new PreviewDlg(Json.S(f, "name"), (Json.S(f, "mime_type").Contains("svg") ? ctl + d : ctl + "<pre style='white-space:pre-wrap;text-align:left;padding:14px;font:14px Consolas,monospace'>" + WebUtility.HtmlEncode(d) + "</pre>")).ShowDialog(); }));
             actions.Children.Add(ActionButton("重命名", async () =>
             {
-                using var raw = await Http.SendAsync(new(HttpMethod.Post, api!.Base + "/chat/artifacts/rename") { Headers = { Authorization = new("Bearer", api.Token) }, Content = ApiClient.Json(new Dictionary<string, object?> { { "artifact", Json.S(f, "id") }, { "filename", Path.GetFileNameWithoutExtension(Json.S(f, "name")) } }) });
+                using var raw = await Http.SendAsync(new(HttpMethod.Post, api!.Base + "/chat/artifacts/rename") { Headers = { Authorization = new("Bearer", api.Token) }, Content = ApiClient.JsonContent(new Dictionary<string, object?> { { "artifact", Json.S(f, "id") }, { "filename", Path.GetFileNameWithoutExtension(Json.S(f, "name")) } }) });
                 var body = await raw.Content.ReadAsStringAsync();
                 if (!raw.IsSuccessStatusCode) { Status(Json.S(Json.D(Json.O(body, "error")), "message", "重命名失败，请稍后重试")); return; }
                 await ReloadMessages();
@@ -453,7 +231,7 @@ public sealed partial class MainWindow : Window
                 var versions = Json.A(body, "data").Select(Json.D).ToList();
                 var rows = versions.Select(v => new ListBoxItem { Content = "v" + Json.S(v, "version_number") + " · " + Json.S(v, "filename") + " · " + SizeText(Json.L(v, "size", 0)) + "\n" + DateTimeOffset.FromUnixTimeMilliseconds(Json.L(v, "created_at", 0)).ToLocalTime(), Padding = new(8), Margin = new(0, 0, 0, 5) }).ToList();
                 var w = RuleWin("产物历史 · " + Json.S(f, "name"), 520, 360);
-                var list = new ListBox { BorderThickness = new(0, 0, 0, 1), BorderBrush = Line }; foreach (var r in rows) list.Items.Add(r);
+                var list = new ListBox { BorderThickness = new(0, 0, 0, 1), BorderBrush = BorderBrushC }; foreach (var r in rows) list.Items.Add(r);
                 var restore = Btn("恢复所选版本", Pale, Brushes.Black); restore.Click += async (_, _) =>
                 {
                     if (list.SelectedIndex < 0) return; int i = list.SelectedIndex; var version = versions[i];
@@ -469,31 +247,13 @@ public sealed partial class MainWindow : Window
     private void AddBubble(string text, bool userBubble, string? tag)
     {
         bool followTail = messageScroll.ScrollableHeight - messageScroll.VerticalOffset < 60;
-        var label = tag == "partial" ? new System.Windows.Controls.TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 15, LineHeight = 25 } : RichMessage.Build(text, userBubble, userBubble ? null : async code => { try { var decision = Json.D(await api!.Post("/tools/execute", new Dictionary<string, object?> { { "tool", "execute_javascript" }, { "arguments", new Dictionary<string, object?> { { "language", "javascript" }, { "code", code } } } })); var result = Json.D(decision["result"]); int exitCode = Convert.ToInt32(result["exit_code"] ?? -1); await Win.Info("执行结果", Encoding.UTF8.GetString(Convert.FromBase64String(Json.S(result, exitCode == 0 ? "stdout" : "stderr"))) + (exitCode == 0 ? "\n退出码：0" : "\n退出码：" + exitCode)); } catch (Exception failure) { MessageBox.Show(ApiClient.Message(failure), Title); } });
+        var label = tag == "partial" ? new System.Windows.Controls.TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 15, LineHeight = 25 } : RichMessage.Build(text, userBubble, userBubble ? null : async code => { try { var decision = Json.D(await api!.Post("/tools/execute", new Dictionary<string, object?> { { "tool", "execute_javascript" }, { "arguments", new Dictionary<string, object?> { { "language", "javascript" }, { "code", code } } } })); var result = Json.D(decision["result"]); int exitCode = Convert.ToInt32(result["exit_code"] ?? -1); await Info("执行结果", Encoding.UTF8.GetString(Convert.FromBase64String(Json.S(result, exitCode == 0 ? "stdout" : "stderr"))) + (exitCode == 0 ? "\n退出码：0" : "\n退出码：" + exitCode)); } catch (Exception failure) { MessageBox.Show(ApiClient.Message(failure), Title); } });
         var b = new Border { Child = label, Background = userBubble ? new SolidColorBrush(Color.FromRgb(234, 241, 255)) : Brushes.White, BorderBrush = new SolidColorBrush(Color.FromRgb(217, 229, 250)), BorderThickness = new(userBubble ? 1 : 0), CornerRadius = userBubble ? new(18, 18, 5, 18) : new(12), Padding = new(18, 14, 18, 14), Margin = new(userBubble ? 58 : 0, 12, userBubble ? 0 : 12, 16), HorizontalAlignment = userBubble ? HorizontalAlignment.Right : HorizontalAlignment.Stretch, MaxWidth = 900, Tag = tag };
         messages.Children.Add(b);
         if (followTail) Dispatcher.BeginInvoke((Action)(() => messageScroll.ScrollToEnd()), DispatcherPriority.Background);
     }
 
     private void AddMeta(string text, bool user) => messages.Children.Add(T(text, 11, FontWeights.Normal, Brushes.DimGray, user ? 120 : 8, 0, user ? 0 : 120, 5));
-    private async Task DownloadArtifact(Dictionary<string, object> f)
-    {
-        var d = new SaveFileDialog { FileName = Json.S(f, "name", "artifact") };
-        if (d.ShowDialog(this) != true) return;
-        using var raw = await Http.SendAsync(new(HttpMethod.Get, api!.Base + "/files/" + Json.S(f, "id") + "/content") { Headers = { Authorization = new("Bearer", api.Token) } }, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
-        if (!raw.IsSuccessStatusCode) throw new HttpRequestException("产物不存在或已过期。");
-        var total = raw.Content.Headers.ContentLength;
-        using var source = await raw.Content.ReadAsStreamAsync();
-        using var target = File.Create(d.FileName);
-        var buffer = new byte[256 * 1024]; long read = 0; int n;
-        while ((n = await source.ReadAsync(buffer, 0, buffer.Length)) > 0)
-        {
-            await target.WriteAsync(buffer, 0, n); read += n;
-            if (total > 0) Status("正在下载产物…" + (int)Math.Floor(read * 100d / total.Value) + "%");
-        }
-        Status("产物已下载：" + d.FileName);
-    }
-
     private void SetBusy(bool busy) { send.IsEnabled = !busy; progress.Visibility = busy ? Visibility.Visible : Visibility.Collapsed; progress.IsIndeterminate = busy && localFiles.Count == 0; stop.Visibility = busy ? Visibility.Visible : Visibility.Collapsed; }
     private void Status(string text) => status.Text = text;
 }

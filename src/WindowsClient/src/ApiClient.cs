@@ -117,6 +117,22 @@ namespace ObmeTia
             return v is bool ? (bool)v : Convert.ToString(v) == "1" || Convert.ToString(v).Equals("true", StringComparison.OrdinalIgnoreCase);
         }
         public static Dictionary<string, object> D(object value) { return value as Dictionary<string, object>; }
+        public static Dictionary<string, object> From(string value) { return string.IsNullOrWhiteSpace(value) ? new Dictionary<string, object>() : Object(value); }
+        public static string S(object value) { return Convert.ToString(value) ?? ""; }
+        public static string S(string json, string key, string fallback = "")
+        {
+            try { return S(Object(json), key, fallback); } catch (ArgumentException) { return fallback; } catch (InvalidOperationException) { return fallback; }
+        }
+        public static int I(IDictionary<string, object> d, string key, int fallback = 0) { return (int)L(d, key, fallback); }
+        public static Dictionary<string, object> O(IDictionary<string, object> d, string key)
+        {
+            object v;
+            return d != null && d.TryGetValue(key, out v) ? D(v) : null;
+        }
+        public static Dictionary<string, object> O(string json, string key)
+        {
+            try { return O(Object(json), key); } catch (ArgumentException) { return null; } catch (InvalidOperationException) { return null; }
+        }
         public static object[] A(IDictionary<string, object> d, string key)
         {
             object v;

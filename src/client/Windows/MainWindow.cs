@@ -27,7 +27,7 @@ public sealed partial class MainWindow:Window{
   var window=new Window{Title="查看 · "+name,Width=960,Height=720,MinWidth=480,MinHeight=360,Background=Brushes.White,WindowStartupLocation=WindowStartupLocation.CenterOwner,Owner=this};Theme.Apply(window);
   var grid=new Grid();grid.RowDefinitions.Add(new RowDefinition());grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
   var view=new WebView2();grid.Children.Add(view);
-  var tools=Toolbar(new[]{("刷新",async()=>view.Reload()),(string.IsNullOrWhiteSpace(downloadUrl)?"系统打开":"另存为",async()=>{if(string.IsNullOrWhiteSpace(downloadUrl))Process.Start(new ProcessStartInfo(url){UseShellExecute=true});else await DownloadFile(downloadUrl,downloadName);})});Grid.SetRow(tools,1);tools.Margin=new Thickness(10);grid.Children.Add(tools);window.Content=grid;
+  var tools=Toolbar(new (string,Func<Task>)[]{("刷新",async()=>view.Reload()),(string.IsNullOrWhiteSpace(downloadUrl)?"系统打开":"另存为",async()=>{if(string.IsNullOrWhiteSpace(downloadUrl))Process.Start(new ProcessStartInfo(url){UseShellExecute=true});else await DownloadFromUrl(downloadUrl,downloadName);})});Grid.SetRow(tools,1);tools.Margin=new Thickness(10);grid.Children.Add(tools);window.Content=grid;
   var parsed=new Uri(url);var apiUri=new Uri(api!.Base);
   if(parsed.Scheme!=Uri.UriSchemeHttps||!string.Equals(parsed.Host,apiUri.Host,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("预览地址必须是当前安全服务器同源 HTTPS");
   await view.EnsureCoreWebView2Async(ctx);
@@ -96,7 +96,7 @@ public sealed partial class MainWindow:Window{
   {var w=PanelWindow("本机文本编辑器",out var panel);w.Width=780;w.Height=650;var path=new TextBox();var text=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.NoWrap,FontFamily=Theme.MonospaceFontFamily,MinHeight=420};
   panel.Children.Add(T("路径（将自动限制在："+grant.Root+"）",13,color:Brushes.SlateGray,bottom:8));panel.Children.Add(path);panel.Children.Add(T("列出文件",14,FontWeights.SemiBold));var picker=new ComboBox{Margin=new Thickness(0,0,0,8)};panel.Children.Add(picker);
   Button b(string t){var x=ActionButton(t,null);panel.Children.Add(x);return x;}
-  b("列出文件").Click+=async(_,__)=>{var r=await client.Get<Dictionary<string,object?>>("/api/local/list",new(){["grantId"]=grant.Id,["path"]=path.Text});int epoch=viewEpoch;if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");path.Text=Json.S(r,"path",path.Text);picker.Items.Clear();foreach(var n in Json.L(r,"names"))picker.Items.Add(Json.S(n));if(picker.Items.Count>0)picker.SelectedIndex=0;};
+  b("列出文件").Click+=async(_,__)=>{var r=await client.Get<Dictionary<string,object?>>("/api/local/list",new(){["grantId"]=grant.Id,["path"]=path.Text});int epoch=viewEpoch;if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");path.Text=Json.S(r,"path",path.Text);picker.Items.Clear();foreach(var n in Json.A(r,"names"))picker.Items.Add(Json.S(n));if(picker.Items.Count>0)picker.SelectedIndex=0;};
   b("使用选中文件").Click+=(_,__)=>{if(picker.SelectedItem is string n)path.Text=Path.Combine(path.Text,n);};
   b("打开文件").Click+=async(_,__)=>{var r=await client.Get<Dictionary<string,object?>>("/api/local/read",new(){["grantId"]=grant.Id,["path"]=path.Text});int epoch=viewEpoch;if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");path.Text=Json.S(r,"path",path.Text);text.Text=Json.S(r,"text");};
   var edit=new[]{b("保存文件"),b("新建文件"),b("重命名"),b("移动"),b("创建文件夹"),b("复制文件"),b("删除")};
@@ -140,7 +140,7 @@ public sealed partial class MainWindow:Window{
   try{
    Status("手动 OCR 是可选项，OCR、校对和后续上传请逐步 +1 调用次数");SetProgress(true,false);
    Append("user","仅提取图片中的文字 · 本机 OCR");
-   message=Message("assistant","");var bubble=(Border)message.Value.Panel.Parent!;var details=Toolbar(new[]{("复制",async()=>Copy(message.Value.Text.Text)),("重新生成",async()=>{}),("新建对话",async()=>NewChat()),("更多",async()=>MessageBox.Show("本条消息来自手动 OCR。识别可能不完整，可编辑后使用 +1 上传或发送。",DisplayName,MessageBoxButton.OK))});bubble.Child=new StackPanel{Children={message.Value.Panel,details}};ScrollDown();
+   message=Message("assistant","");var bubble=(Border)message.Value.Panel.Parent!;bubble.Child=null;var details=Toolbar(new (string,Func<Task>)[]{("复制",async()=>Copy(message.Value.Text.Text)),("重新生成",async()=>{}),("新建对话",async()=>NewConversation()),("更多",async()=>MessageBox.Show("本条消息来自手动 OCR。识别可能不完整，可编辑后使用 +1 上传或发送。",DisplayName,MessageBoxButton.OK))});bubble.Child=new StackPanel{Children={message.Value.Panel,details}};ScrollDown();
    var grant=new LocalAccess(paths.Length==0?LocalMode.Off:LocalMode.ReadWrite,paths.Length==0?"":Path.GetFullPath(Path.GetDirectoryName(paths[0])!));
    localGrants[id]=grant;message.Value.Text.Text="使用 Windows 10/11 自带 OCR 引擎…";
    tool=await ToolRunner.Run(id,"ocr.image",new(){["paths"]=paths},api,mine.Token,p=>{SetProgress(true,false);});if(generation!=viewEpoch)return;

@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
         top.Children.Add(ActionButton("上传文件", async () => { w.Close(); await UploadFiles(scope); }));
         top.Children.Add(ActionButton("上传文件夹", async () => { w.Close(); await UploadFolder(scope); }));
         var selectedFiles = new List<Dictionary<string, object>>();
-        top.Children.Add(ActionButton("下载选中", async () => { foreach (var file in selectedFiles.ToArray()) { try { await Download(Json.S(file, "downloadUrl"), Json.S(file, "name")); } catch (Exception error) { ShowError("共享文件下载找不到目标", new[] { "文件名：" + Json.S(file, "name"), "触发行为：批量下载", "失败类型：FileNames.download", error.Message }); } } }));
+        top.Children.Add(ActionButton("下载选中", async () => { foreach (var file in selectedFiles.ToArray()) { try { await DownloadFromUrl(Json.S(file, "downloadUrl"), Json.S(file, "name")); } catch (Exception error) { ShowError("共享文件下载找不到目标", new[] { "文件名：" + Json.S(file, "name"), "触发行为：批量下载", "失败类型：FileNames.download", error.Message }); } } }));
         root.Children.Add(ActionButton("通过链接保存文件", async () => { w.Close(); await SaveFilesByLink(); }));
         foreach (var raw in Json.A(data, "files"))
         {
@@ -31,8 +31,8 @@ public sealed partial class MainWindow : Window
             var row = new WrapPanel {  };
             root.Children.Add(row);
             if (!string.IsNullOrEmpty(Json.S(file, "downloadUrl"))) { var selector = new CheckBox { Content = "选择", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4) }; selector.Checked += delegate { selectedFiles.RemoveAll(x => Json.S(x, "id") == Json.S(file, "id")); selectedFiles.Add(file); }; selector.Unchecked += delegate { selectedFiles.RemoveAll(x => Json.S(x, "id") == Json.S(file, "id")); }; row.Children.Add(selector); }
-            if (!string.IsNullOrEmpty(Json.S(file, "downloadUrl"))) row.Children.Add(ActionButton("下载", async () => { try { await Download(Json.S(file, "downloadUrl"), name); } catch (Exception error) { ShowError("共享文件下载找不到目标", new[] { "文件名：" + name, "触发行为：点击下载", "失败类型：FileNames.download", error.Message }); } }));
-            if (!string.IsNullOrEmpty(Json.S(file, "downloadUrl")) && Json.B(file, "previewable")) row.Children.Add(ActionButton("预览", async () => { try { await PreviewDocument(Json.S(file, "downloadUrl"), name); } catch (Exception error) { ShowError("共享文件预览打开失败", new[] { "文件名：" + name, "触发行为：点击预览", "失败类型：DocumentPreview.preview", error.Message }); } }));
+            if (!string.IsNullOrEmpty(Json.S(file, "downloadUrl"))) row.Children.Add(ActionButton("下载", async () => { try { await DownloadFromUrl(Json.S(file, "downloadUrl"), name); } catch (Exception error) { ShowError("共享文件下载找不到目标", new[] { "文件名：" + name, "触发行为：点击下载", "失败类型：FileNames.download", error.Message }); } }));
+            if (!string.IsNullOrEmpty(Json.S(file, "downloadUrl")) && Json.B(file, "previewable")) row.Children.Add(ActionButton("预览", async () => { try { await PreviewAuto(Json.S(file, "downloadUrl"), name); } catch (Exception error) { ShowError("共享文件预览打开失败", new[] { "文件名：" + name, "触发行为：点击预览", "失败类型：DocumentPreview.preview", error.Message }); } }));
             row.Children.Add(ActionButton("重命名", async () => { try { var next = Prompt("重命名", "输入新的文件名", name); if (next != null && next.Trim() != "") await FileAction(file, "rename", next); } catch (Exception error) { ShowError("共享文件重命名失败", new[] { "文件名：" + name, "触发行为：点击重命名", "失败类型：FileAction.rename", error.Message }); } }));
             row.Children.Add(ActionButton(scope == "trash" ? "恢复" : "移入回收站", async () => { try { await FileAction(file, scope == "trash" ? "restore" : "delete"); } catch (Exception error) { ShowError("共享文件状态修改失败", new[] { "文件名：" + name, "触发行为：", "失败类型：FileAction.delete", error.Message }); } }));
             row.Children.Add(ActionButton("修改记录", async () => { ShowData("文件修改记录", await api.GetAsync("/api/transfer-library/" + id + "/history")); }));
@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
         }
         UpdateQueueSummary();
         if (queueRunning) { Status("文件已加入队列，当前传输结束后可在传输队列中继续。"); return; }
-        var queueWindow = PanelWindow("上传队列", out var box); queueWindow.Height = 280; var text = T("准备上传…", 14, FontWeights.Normal, null, 0, 0, 0, 0); box.Children.Add(text); box.Children.Add(ActionButton("暂停", Pause)); queueWindow.Show();
+        var queueWindow = PanelWindow("上传队列", out var box); queueWindow.Height = 280; var text = T("准备上传…", 14, FontWeights.Normal, null, 0, 0, 0, 0); box.Children.Add(text); box.Children.Add(ActionButton("暂停", StopQueue)); queueWindow.Show();
         await RunTransferQueue(text, added);
     }
     async Task MessageAction(Dictionary<string, object> message, string cid, string mode)

@@ -51,6 +51,14 @@ internal sealed class PdfPages : IDisposable {
   byte[] png=new byte[checked((int)stream.Size)]; reader.ReadBytes(png);reader.DetachStream();using var mem=new MemoryStream(png);
   var image=new System.Windows.Media.Imaging.BitmapImage(); image.BeginInit();image.CacheOption=System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
   image.StreamSource=mem;image.EndInit();image.Freeze();return image; }
+ public static async Task<PdfPages> Open(string url,System.Net.Http.HttpMessageHandler handler,System.Windows.Window owner,Func<bool> valid){
+  // 随预览窗口关闭而取消下载；同一会话的连接由调用方的处理器提供。
+  using var cancel=new CancellationTokenSource();EventHandler closed=(s,e)=>cancel.Cancel();owner.Closed+=closed;
+  try{using var invoker=new System.Net.Http.HttpMessageInvoker(handler,false);
+   using var response=await invoker.SendAsync(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get,new Uri(url,UriKind.RelativeOrAbsolute)),cancel.Token);
+   if(!response.IsSuccessStatusCode)throw new ApiException((int)response.StatusCode,"PDF 下载失败（HTTP "+(int)response.StatusCode+"）。");
+   var bytes=await response.Content.ReadAsByteArrayAsync();if(!valid())throw new OperationCanceledException();
+   return await Open(bytes,cancel.Token);}finally{owner.Closed-=closed;} }
  public void Dispose(){document=null;source?.Dispose();source=null;}
  static async Task<T> Wait<T>(Windows.Foundation.IAsyncOperation<T> operation,CancellationToken token){
   // 取消时中止 WinRT 操作，结束后 Close()，避免暂停预览后继续累积后台操作。
@@ -97,6 +105,6 @@ public static class Program {
   if(args.Length == 2 && args[0] == "--html-checks") return HtmlChecks.Run(args[1]);
   if(args.Length == 1 && args[0] == "--integration-check") return IntegrationChecks.Run();
   if(args.Length == 2 && args[0] == "--render-check") { try { return MainWindow.RenderCheck(args[1]); } catch(Exception ex) { System.IO.File.WriteAllText(args[1]+".error.txt", ex.ToString()); return 1; } }
-  var app=new System.Windows.Application();app.ShutdownMode=System.Windows.ShutdownMode.OnMainWindowClose;app.Run(new MainWindow(false));return 0; }
+  var app=new App();app.ShutdownMode=System.Windows.ShutdownMode.OnMainWindowClose;app.Run(new MainWindow(false));return 0; }
 }
 }
