@@ -28,7 +28,8 @@ namespace ObmeTia
         {
             var directory = Environment.GetEnvironmentVariable("RALVATOR_CHECK_DIR");
             var results = new List<string>();
-            using (var client = new ApiClient(new Uri("https://ai.gateway.example")))
+            var origin = new Uri(Environment.GetEnvironmentVariable("RALVATOR_CHECK_ORIGIN") ?? "https://ai.gateway.example");
+            using (var client = new ApiClient(origin))
             {
                 await client.PostAsync("/api/login", new { username = Environment.GetEnvironmentVariable("RALVATOR_CHECK_USER"), password = Environment.GetEnvironmentVariable("RALVATOR_CHECK_PASSWORD") });
                 var me = await client.GetAsync("/api/me");
@@ -68,7 +69,7 @@ namespace ObmeTia
                 var instance = Guid.NewGuid().ToString("N");
                 var resume = Path.Combine(directory, "恢复下载.bin");
                 File.WriteAllBytes(Path.Combine(directory, ".solrimex-" + instance + ".part"), content.Take(12345).ToArray());
-                using (var c2 = new ApiClient(new Uri("https://ai.gateway.example")))
+                using (var c2 = new ApiClient(origin))
                 {
                     await c2.PostAsync("/api/login", new { username = Environment.GetEnvironmentVariable("RALVATOR_CHECK_USER"), password = Environment.GetEnvironmentVariable("RALVATOR_CHECK_PASSWORD") });
                     await c2.DownloadAsync("/api/transfers/" + gdId + "/download", resume, null, CancellationToken.None, Json.S(gdMeta, "sha256", ""), instance);

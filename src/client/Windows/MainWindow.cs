@@ -87,6 +87,7 @@ public sealed partial class MainWindow:Window{
   panel.Children.Add(ActionButton("选择本机文件夹",()=>{using var dialog=new System.Windows.Forms.FolderBrowserDialog();if(dialog.ShowDialog()==System.Windows.Forms.DialogResult.OK)rootPath.Text=dialog.SelectedPath;return Task.CompletedTask;}));
   panel.Children.Add(T("只读/目录读写：使用下面的文本查看与编辑器，不执行脚本。完全访问：可手动确认运行 AI 回复中的 PowerShell，命令可访问本机文件和网络，不会请求管理员提权。授权不会自动上传文件或发送执行结果。",14,color:Brushes.SlateGray,top:14,bottom:14));
   panel.Children.Add(ActionButton("保存权限",()=>{if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id)throw new InvalidOperationException("对话已切换，请重新授权。");var access=(LocalMode)int.Parse(SelectedTag(mode));if(access==LocalMode.Full&&MessageBox.Show(w,"完全访问允许经你逐次确认的脚本修改、删除本机文件及使用网络。是否授权当前对话？","完全访问",MessageBoxButton.YesNo,MessageBoxImage.Warning)!=MessageBoxResult.Yes)return Task.CompletedTask;var grant=new LocalAccess(access,rootPath.Text);localRun?.Cancel();localGrants[id]=grant;
+   client.AccessMode=access==LocalMode.Full?AccessMode.FullLocal:AccessMode.Standard;if(access==LocalMode.Full){localRun=new CancellationTokenSource();_=WatchLocal(id,client,grant,localRun);}
    Status("本机权限已更新，仅当前登录与对话有效。");w.Close();return Task.CompletedTask;}));
   panel.Children.Add(ActionButton("查看 / 编辑本机文本文件",()=>{if(!localGrants.TryGetValue(id,out var grant)||grant.Mode==LocalMode.Off)throw new InvalidOperationException("请先保存本机授权。");return LocalText(id,client,grant);}));
   panel.Children.Add(ActionButton("撤销本次登录的全部本机授权",()=>{RevokeLocal();w.Close();return Task.CompletedTask;}));
@@ -133,7 +134,7 @@ public sealed partial class MainWindow:Window{
  }
  async Task RecognizeImage(){if(!localFiles.Any(f=>new[]{".png",".jpg",".jpeg",".webp",".gif"}.Contains(Path.GetExtension(f).ToLowerInvariant()))){Status("请先添加图片。OCR 只处理图片文字。");return;}
   if(operation!=null)operation.Cancel();var mine=operation=new CancellationTokenSource();int generation=viewEpoch;if(Environment.OSVersion.Version.Major<10){Status("此电脑不支持 Windows 10/11 自带 OCR。请选择“分析图片”发送原图。");return;}
-  if(current==null){current=await api!.Post<Dictionary<string,object?>>("/api/conversations",new(){["title"]="新对话",["chatType"]="qa"});if(generation!=viewEpoch||mine.IsCancellationRequested)return;Add(current);}
+  if(current==null){current=Json.D((await api!.Post<Dictionary<string,object?>>("/api/conversations",new(){["title"]="新对话",["chatType"]="qa"}))["conversation"]);if(generation!=viewEpoch||mine.IsCancellationRequested)return;Add(current);}
   string id=Json.S(current!,"id","");var paths=localFiles.Where(f=>new[]{".png",".jpg",".jpeg",".webp",".gif"}.Contains(Path.GetExtension(f).ToLowerInvariant())).ToArray();
   string tool="";
   MessageParts? message=null;
@@ -173,6 +174,7 @@ public sealed partial class MainWindow:Window{
   root.Children.Add(shell);root.Children.Add(login);
   BuildWorkspace();BuildLogin();ShowLogin();
   taskTimer.Interval=TimeSpan.FromMilliseconds(1800);
+  taskTimer.Tick+=PollTimer_Tick;quotaTimer.Interval=TimeSpan.FromMinutes(3);quotaTimer.Tick+=RefreshQuota_Click;searchDelay.Interval=TimeSpan.FromMilliseconds(300);
   Closed+=(_,__)=>{CleanClipboard(true);CloseJournal();quotaTimer.Stop();RevokeLocal();CancelStream();operation?.Cancel();api?.Dispose();};
  }
  void BuildLogin(){
@@ -189,6 +191,7 @@ public sealed partial class MainWindow:Window{
   panel.Children.Add(LabelText("账号"));panel.Children.Add(username);
   panel.Children.Add(LabelText("密码"));panel.Children.Add(password);
   var signIn=Btn("登录",Blue,Brushes.White);signIn.Margin=new Thickness(0,20,0,8);panel.Children.Add(signIn);
+  signIn.Click+=async delegate{await Login();};password.KeyDown+=async(_,e)=>{if(e.Key==System.Windows.Input.Key.Return)await Login();};
   loginError.Foreground=Brushes.Firebrick;loginError.TextWrapping=TextWrapping.Wrap;panel.Children.Add(loginError);
   panel.Children.Add(T("安全连接 · 密码不在本机保存",12,color:Brushes.SlateGray,top:16));
   login.Children.Add(card);

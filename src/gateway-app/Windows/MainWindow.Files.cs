@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
             root.Children.Add(row);
             if (!string.IsNullOrEmpty(Json.S(file, "downloadUrl"))) { var selector = new CheckBox { Content = "选择", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4) }; selector.Checked += delegate { selectedFiles.RemoveAll(x => Json.S(x, "id") == Json.S(file, "id")); selectedFiles.Add(file); }; selector.Unchecked += delegate { selectedFiles.RemoveAll(x => Json.S(x, "id") == Json.S(file, "id")); }; row.Children.Add(selector); }
             if (!string.IsNullOrEmpty(Json.S(file, "downloadUrl"))) row.Children.Add(ActionButton("下载", async () => { try { await DownloadFromUrl(Json.S(file, "downloadUrl"), name); } catch (Exception error) { ShowError("共享文件下载找不到目标", new[] { "文件名：" + name, "触发行为：点击下载", "失败类型：FileNames.download", error.Message }); } }));
-            if (!string.IsNullOrEmpty(Json.S(file, "downloadUrl")) && Json.B(file, "previewable")) row.Children.Add(ActionButton("预览", async () => { try { await PreviewAuto(Json.S(file, "downloadUrl"), name); } catch (Exception error) { ShowError("共享文件预览打开失败", new[] { "文件名：" + name, "触发行为：点击预览", "失败类型：DocumentPreview.preview", error.Message }); } }));
+            if (!string.IsNullOrEmpty(Json.S(file, "downloadUrl")) && Json.B(file, "previewable")) row.Children.Add(ActionButton("预览", async () => { try { await PreviewAuto(PreviewSource(file), name, Json.S(file, "downloadUrl"), name); } catch (Exception error) { ShowError("共享文件预览打开失败", new[] { "文件名：" + name, "触发行为：点击预览", "失败类型：DocumentPreview.preview", error.Message }); } }));
             row.Children.Add(ActionButton("重命名", async () => { try { var next = Prompt("重命名", "输入新的文件名", name); if (next != null && next.Trim() != "") await FileAction(file, "rename", next); } catch (Exception error) { ShowError("共享文件重命名失败", new[] { "文件名：" + name, "触发行为：点击重命名", "失败类型：FileAction.rename", error.Message }); } }));
             row.Children.Add(ActionButton(scope == "trash" ? "恢复" : "移入回收站", async () => { try { await FileAction(file, scope == "trash" ? "restore" : "delete"); } catch (Exception error) { ShowError("共享文件状态修改失败", new[] { "文件名：" + name, "触发行为：", "失败类型：FileAction.delete", error.Message }); } }));
             row.Children.Add(ActionButton("修改记录", async () => { ShowData("文件修改记录", await api.GetAsync("/api/transfer-library/" + id + "/history")); }));
@@ -73,7 +73,9 @@ public sealed partial class MainWindow : Window
     }
     async Task PreviewAuto(string url, string name, string downloadUrl = null, string downloadName = null)
     {
-        await PreviewDocument(url, name, downloadUrl ?? url, downloadName ?? name);
+        url = UriSafety.SameOrigin(api.Origin, url).AbsoluteUri;
+        if (FileKinds.IsPdf(url, name) || FileKinds.IsImage(url, name) || FileKinds.IsHtmlText(url, name)) await PreviewFile(downloadUrl ?? url, name, downloadUrl ?? url, downloadName ?? name);
+        else await PreviewDocument(url, name, downloadUrl ?? url, downloadName ?? name);
     }
     void RenderTransferEntries(TransferJournal journal, StackPanel list)
     {
