@@ -10,6 +10,9 @@ using Xunit;
 public class RulesTests
 {
     [Fact]
+    public void SelfTestModePasses() => Assert.Equal(0, SelfTests.Run());
+
+    [Fact]
     public void OriginsAreHttpsAndRequestsStayOnThem()
     {
         Assert.Equal("https://gateway.example:8443/", UriSafety.ParseOrigin(" https://gateway.example:8443/path?x=1 ").AbsoluteUri);

@@ -104,6 +104,7 @@ public static class Program {
   if(args.Length == 2 && args[0] == "--speech-checks") return SpeechChecks.Run(args[1]);
   if(args.Length == 2 && args[0] == "--html-checks") return HtmlChecks.Run(args[1]);
   if(args.Length == 1 && args[0] == "--integration-check") return IntegrationChecks.Run();
+  if(args.Length == 2 && args[0] == "--consume-env-execute") return LocalExecution.Consume(args[1]);
   if(args.Length == 2 && args[0] == "--render-check") { try { return MainWindow.RenderCheck(args[1]); } catch(Exception ex) { System.IO.File.WriteAllText(args[1]+".error.txt", ex.ToString()); return 1; } }
   var app=new App();app.ShutdownMode=System.Windows.ShutdownMode.OnMainWindowClose;app.Run(new MainWindow(false));return 0; }
 }
