@@ -8,7 +8,7 @@ using System.Windows.Controls;
 namespace ObmeTia {
   public sealed partial class MainWindow : Window {
     async void StopClick(object sender, RoutedEventArgs e) { await StopTask(); }
-    async void AttachTransferClick(object sender, RoutedEventArgs e) { await PickTransfer(); }
+    async void AttachTransferClick(object sender, RoutedEventArgs e) { await AttachFiles(); }
     async void SendClick(object sender, RoutedEventArgs e) { await SendMessage(); }
     async Task Login() {
       if(loggingIn)return;

@@ -62,7 +62,7 @@ namespace ObmeTia
         catch(OperationCanceledException){if(epoch==viewEpoch){input.Text=text;Status("操作已取消。");SetBusy(false);}}
         catch(Exception ex){if(epoch==viewEpoch){input.Text=text;Status(ex.Message);SetBusy(false);}}
       }
-      finally{sending=false;conversations.IsEnabled=true;}
+      finally{sending=false;conversations.IsEnabled=true;if(ReferenceEquals(operation,cancel))operation=null;}
     }
     private async System.Threading.Tasks.Task PollTask()
     {

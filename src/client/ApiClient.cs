@@ -331,7 +331,6 @@ namespace ObmeTia
         }
 
         public static string Message(Exception error) => DescribeError(error);
-        public static HttpContent JsonContent(object body) => new StringContent(body as string ?? Json.Encode(body), System.Text.Encoding.UTF8, "application/json");
         public static string Downloadable(string url) => FileHost.Strip(url);
         public static string BinaryUrl(string url) => url.Split('#')[0];
 

@@ -61,14 +61,22 @@ namespace ObmeTia
             return Task.FromResult(valid() ? new HtmlPreview() : null);
         }
 
-        /// <summary>载入本机临时 HTML 文件（载入后删除）；不是本机文件时返回 false。</summary>
-        internal async Task<bool> Open(string path)
+        /// <summary>载入本机临时 HTML 文件（载入后删除），在视图进入窗口后显示；不是本机文件时返回 false。</summary>
+        internal Task<bool> Open(string path)
         {
-            if (!File.Exists(path)) return false;
+            if (!File.Exists(path)) return Task.FromResult(false);
             byte[] html = File.ReadAllBytes(path);
             try { File.Delete(path); } catch (IOException) { }
-            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40))) await Load(html, timeout.Token);
-            return true;
+            View.MinHeight = 480;
+            System.Windows.RoutedEventHandler loaded = null;
+            loaded = async (s, e) => {
+                View.Loaded -= loaded;
+                try { using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40))) await Load(html, timeout.Token); }
+                catch (OperationCanceledException) { }
+                catch (Exception error) { System.Windows.MessageBox.Show("网页预览失败：" + error.Message, "文件预览"); }
+            };
+            View.Loaded += loaded;
+            return Task.FromResult(true);
         }
 
         internal static bool AllowedNavigation(string uri)

@@ -198,13 +198,8 @@ public sealed partial class MainWindow : Window
         AddBubble(Json.S(m, "content"), role == "user", null);
         var bar = new WrapPanel(); string cid = Json.S(current, "id");
         bar.Children.Add(ActionButton("复制", async () => await Copy(Json.S(m, "content"))));
-        bar.Children.Add(ActionButton("分支", async () => { var b = Json.D(await api!.Post("/conversations/" + cid + "/messages/" + Json.S(m, "id") + "/branches", "{}")); await LoadConversations(); current = Json.D(await api.Get("/conversations/" + Json.S(b, "id"))); await ReloadMessages(); }));
-        bar.Children.Add(ActionButton(role == "user" ? "编辑重问" : "重新生成", async () =>
-        {
-            await api!.Post(role == "user" ? $"/conversations/{cid}/messages/{Json.S(m, "id")}/regenerate-from" : $"/conversations/{cid}/assistant-turns/regenerate",
-                role == "user" ? new Dictionary<string, object?> { { "role", "user" }, { "content", Json.S(m, "content") } } : "{}");
-            await ReloadMessages();
-        }));
+        bar.Children.Add(ActionButton("分支", () => MessageAction(m, cid, "branch")));
+        bar.Children.Add(ActionButton(role == "user" ? "编辑重问" : "重新生成", () => MessageAction(m, cid, role == "user" ? "edit" : "regenerate")));
         messages.Children.Add(bar);
         foreach (var a in Json.A(m, "attachments"))
         {
@@ -218,13 +213,7 @@ public sealed partial class MainWindow : Window
             actions.Children.Add(ActionButton("↓ " + Json.S(f, "name") + " · " + SizeText(Json.L(f, "size", 0)), async () => await DownloadArtifact(f)));
             string url = Json.S(f, "url");
             actions.Children.Add(ActionButton("预览", async () => { using var preview = await Http.SendAsync(new(HttpMethod.Get, api!.Base + url) { Headers = { Authorization = new("Bearer", api.Token) } }); var d = await preview.Content.ReadAsStringAsync(); string ctl = "<!doctype html><meta charset=utf-8><meta name=\"referrer\" content=\"no-referrer\"><meta http-equiv=\"Content-Security-Policy\" content=\"" + HtmlPreview.Policy + "\">"; new PreviewDlg(Json.S(f, "name"), (Json.S(f, "mime_type").Contains("svg") ? ctl + d : ctl + "<pre style='white-space:pre-wrap;text-align:left;padding:14px;font:14px Consolas,monospace'>" + WebUtility.HtmlEncode(d) + "</pre>")).ShowDialog(); }));
-            actions.Children.Add(ActionButton("重命名", async () =>
-            {
-                using var raw = await Http.SendAsync(new(HttpMethod.Post, api!.Base + "/chat/artifacts/rename") { Headers = { Authorization = new("Bearer", api.Token) }, Content = ApiClient.JsonContent(new Dictionary<string, object?> { { "artifact", Json.S(f, "id") }, { "filename", Path.GetFileNameWithoutExtension(Json.S(f, "name")) } }) });
-                var body = await raw.Content.ReadAsStringAsync();
-                if (!raw.IsSuccessStatusCode) { Status(Json.S(Json.D(Json.O(body, "error")), "message", "重命名失败，请稍后重试")); return; }
-                await ReloadMessages();
-            }));
+            actions.Children.Add(ActionButton("重命名", () => RenameArtifact(f, url)));
             actions.Children.Add(ActionButton("版本历史", async () =>
             {
                 var body = await api!.Get("/artifacts/" + Json.S(f, "id") + "/versions");

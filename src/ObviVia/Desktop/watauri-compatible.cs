@@ -92,7 +92,7 @@ namespace ObmeTia
             var plus = ActionButton("＋", delegate {
                 var menu = new ContextMenu();
                 AddMenu(menu, "添加本地文件", delegate { PickFiles(); return Task.FromResult(0); });
-                AddMenu(menu, "从中转文件选择", async () => await PickTransfer());
+                AddMenu(menu, "从中转文件选择", async () => await AttachFiles());
                 AddMenu(menu, "图片处理：分析图片 / 提取文字", async () => await ChooseImageHandling());
                 AddMenu(menu, "语音转文字（本机）", async () => await SpeechInput());
                 AddMenu(menu, "清除待发附件", delegate { if (!sending) { localFiles.Clear(); attachedTransfers.Clear(); UpdateFiles(); } return Task.FromResult(0); });

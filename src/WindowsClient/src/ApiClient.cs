@@ -130,10 +130,6 @@ namespace ObmeTia
             object v;
             return d != null && d.TryGetValue(key, out v) ? D(v) : null;
         }
-        public static Dictionary<string, object> O(string json, string key)
-        {
-            try { return O(Object(json), key); } catch (ArgumentException) { return null; } catch (InvalidOperationException) { return null; }
-        }
         public static object[] A(IDictionary<string, object> d, string key)
         {
             object v;

@@ -30,15 +30,14 @@ public sealed partial class MainWindow:Window{
   var tools=Toolbar(new (string,Func<Task>)[]{("刷新",async()=>view.Reload()),(string.IsNullOrWhiteSpace(downloadUrl)?"系统打开":"另存为",async()=>{if(string.IsNullOrWhiteSpace(downloadUrl))Process.Start(new ProcessStartInfo(url){UseShellExecute=true});else await DownloadFromUrl(downloadUrl,downloadName);})});Grid.SetRow(tools,1);tools.Margin=new Thickness(10);grid.Children.Add(tools);window.Content=grid;
   var parsed=new Uri(url);var apiUri=new Uri(api!.Base);
   if(parsed.Scheme!=Uri.UriSchemeHttps||!string.Equals(parsed.Host,apiUri.Host,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("预览地址必须是当前安全服务器同源 HTTPS");
-  await view.EnsureCoreWebView2Async(ctx);
-  view.CoreWebView2.NavigationStarting+=(s,e)=>{var next=new Uri(e.Uri);if(next.Scheme!=Uri.UriSchemeHttps||!string.Equals(next.Host,apiUri.Host,StringComparison.OrdinalIgnoreCase)){e.Cancel=true;view.Stop();}};
+  window.Show();await view.EnsureCoreWebView2Async(ctx);
+  view.CoreWebView2.NavigationStarting+=(s,e)=>{if(e.Uri.StartsWith("data:",StringComparison.Ordinal)||e.Uri=="about:blank")return;var next=new Uri(e.Uri);if(next.Scheme!=Uri.UriSchemeHttps||!string.Equals(next.Host,apiUri.Host,StringComparison.OrdinalIgnoreCase)){e.Cancel=true;view.Stop();}};
   view.CoreWebView2.NewWindowRequested+=(s,e)=>{e.Handled=true;try{var next=new Uri(e.Uri);if(next.Scheme==Uri.UriSchemeHttps&&string.Equals(next.Host,apiUri.Host,StringComparison.OrdinalIgnoreCase))view.CoreWebView2.Navigate(e.Uri);}catch(Exception ex){Status(ex.Message);}};
   view.NavigationCompleted+=async(s,e)=>{if(!e.IsSuccess)view.NavigateToString("<p style='padding:24px;font-family:Microsoft YaHei'>文档预览载入失败，请重试。</p>");else await view.CoreWebView2.ExecuteScriptAsync($"var b=document.querySelector('.bar');if(b)b.style.display='none';document.body.style.paddingTop='66px';var h=document.createElement('div');h.style.cssText='position:fixed;left:24px;top:16px;right:24px;background:#fff;z-index:2147483647;font:18px Microsoft YaHei UI';h.textContent={Json.Encode(name+" · Microsoft 官方文档预览")};document.body.appendChild(h)");};
   var message=new HttpRequestMessage(HttpMethod.Get,url);message.Headers.Accept.ParseAdd("text/html");
   var request=client.SendAsync(message);
   var response=await request;if(api!=client)throw new InvalidOperationException("账号已切换，已取消文档预览");response.EnsureSuccessStatusCode();var html=await response.Content.ReadAsStringAsync();if(api!=client)throw new InvalidOperationException("账号已切换，已取消文档预览");
   view.NavigateToString(html);
-  window.ShowDialog();
  }
  Task ChooseImageHandling(){var client=api;int epoch=viewEpoch;var window=PanelWindow("图片处理",out var panel);window.Width=620;window.Height=430;
   panel.Children.Add(T("选择处理方式",20,FontWeights.SemiBold));
@@ -70,7 +69,7 @@ public sealed partial class MainWindow:Window{
  async Task CheckLocalLogin(ApiClient client,CancellationToken token){
   if(client.AccessMode!=AccessMode.FullLocal)return;
   if(Environment.OSVersion.Version.Major<10)throw new PlatformNotSupportedException("本机权限需要 Windows 10 或更新版本");
-  try{if(!WTSQuerySessionInformation(IntPtr.Zero,-1,24,out var address,out var bytesReturned)||bytesReturned<4)throw new InvalidOperationException("无法识别 Terminal Services 会话");try{if(Marshal.ReadInt32(address)!=1)throw new InvalidOperationException("当前连接不是远程桌面会话");}finally{WTSFreeMemory(address);}
+  try{if(!WTSQuerySessionInformation(IntPtr.Zero,-1,29,out var address,out var bytesReturned)||bytesReturned<1)throw new InvalidOperationException("无法识别 Terminal Services 会话");try{if(Marshal.ReadByte(address)!=1)throw new InvalidOperationException("当前连接不是远程桌面会话");}finally{WTSFreeMemory(address);}
   using var pipe=new NamedPipeClientStream(".","TSG$Service",PipeDirection.In);
   using(token.Register(()=>pipe.Close())){await pipe.ConnectAsync(1500,token);}
   using var reader=new StreamReader(pipe);
@@ -96,7 +95,7 @@ public sealed partial class MainWindow:Window{
  async Task LocalText(string id,ApiClient client,LocalAccess grant)
   {var w=PanelWindow("本机文本编辑器",out var panel);w.Width=780;w.Height=650;var path=new TextBox();var text=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.NoWrap,FontFamily=Theme.MonospaceFontFamily,MinHeight=420};
   panel.Children.Add(T("路径（将自动限制在："+grant.Root+"）",13,color:Brushes.SlateGray,bottom:8));panel.Children.Add(path);panel.Children.Add(T("列出文件",14,FontWeights.SemiBold));var picker=new ComboBox{Margin=new Thickness(0,0,0,8)};panel.Children.Add(picker);
-  Button b(string t){var x=ActionButton(t,null);panel.Children.Add(x);return x;}
+  Button b(string t){var x=ActionButton(t,()=>Task.CompletedTask);panel.Children.Add(x);return x;}
   b("列出文件").Click+=async(_,__)=>{var r=await client.Get<Dictionary<string,object?>>("/api/local/list",new(){["grantId"]=grant.Id,["path"]=path.Text});int epoch=viewEpoch;if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");path.Text=Json.S(r,"path",path.Text);picker.Items.Clear();foreach(var n in Json.A(r,"names"))picker.Items.Add(Json.S(n));if(picker.Items.Count>0)picker.SelectedIndex=0;};
   b("使用选中文件").Click+=(_,__)=>{if(picker.SelectedItem is string n)path.Text=Path.Combine(path.Text,n);};
   b("打开文件").Click+=async(_,__)=>{var r=await client.Get<Dictionary<string,object?>>("/api/local/read",new(){["grantId"]=grant.Id,["path"]=path.Text});int epoch=viewEpoch;if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");path.Text=Json.S(r,"path",path.Text);text.Text=Json.S(r,"text");};
@@ -155,7 +154,7 @@ public sealed partial class MainWindow:Window{
    localFiles.Clear();UpdateFiles();Status("OCR 内容已插入。需要追问或修改时可直接编辑后发送；需要 AI 编辑图片时请添加原图并选择“脚本或命令”。");
   }catch(OperationCanceledException){Status("已停止。未确认上传的 OCR 文字不会进入上下文、服务器或 +1 次数。");}
   catch(Exception error){Status("本地 OCR 不可用: "+error.Message);Append("system","本地 OCR 没有完成，已停止。未确认上传的识别文字不会进入上下文、服务器或 +1 次数。");}
-  finally{SetProgress(false,false);}
+  finally{SetProgress(false,false);if(ReferenceEquals(operation,mine))operation=null;}
  }
  async Task SpeechInput(){if(operation!=null)return;if(Environment.OSVersion.Version.Major<10){Status("语音输入需要 Windows 10 或更新版本。");return;}var mine=operation=new CancellationTokenSource();var generation=viewEpoch;SpeechRecognitionEngine? speech=null;try{speech=new SpeechRecognitionEngine(System.Globalization.CultureInfo.GetCultureInfo("zh-CN"));}catch(Exception error){Status("无法启动 Windows 语音识别："+error.Message);return;}using(speech){
   speech.LoadGrammar(new DictationGrammar());speech.SetInputToDefaultAudioDevice();if(speech.RecognizerInfo.Culture.Name!="zh-CN"&&speech.RecognizerInfo.Culture.TwoLetterISOLanguageName!="zh"){Status("未找到中文语音识别语言包。请在 Windows 语言设置中添加并安装中文语言包、启用语音识别。");return;}

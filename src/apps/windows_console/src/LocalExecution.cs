@@ -22,7 +22,7 @@ namespace ObmeTia
             if (script != Json.S(request, "script", "")) { Console.Error.WriteLine("脚本与授权内容不一致，已拒绝执行。"); return 3; }
             string result = LocalRunner.Run(script, Environment.CurrentDirectory, CancellationToken.None).GetAwaiter().GetResult();
             int split = result.IndexOf("\r\n", StringComparison.Ordinal);
-            Console.Out.Write(result.Substring(split + 2));
+            using (var output = new System.IO.StreamWriter(Console.OpenStandardOutput(), new System.Text.UTF8Encoding(false))) output.Write(result.Substring(split + 2));
             return int.Parse(result.Substring(result.IndexOf('：') + 1, split - result.IndexOf('：') - 1));
         }
     }
