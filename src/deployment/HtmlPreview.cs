@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
@@ -68,12 +69,12 @@ namespace ObmeTia
             byte[] html = File.ReadAllBytes(path);
             try { File.Delete(path); } catch (IOException) { }
             View.MinHeight = 480;
-            System.Windows.RoutedEventHandler loaded = null;
+            RoutedEventHandler loaded = null;
             loaded = async (s, e) => {
                 View.Loaded -= loaded;
                 try { using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40))) await Load(html, timeout.Token); }
                 catch (OperationCanceledException) { }
-                catch (Exception error) { System.Windows.MessageBox.Show("网页预览失败：" + error.Message, "文件预览"); }
+                catch (Exception error) { MessageBox.Show("网页预览失败：" + error.Message, "文件预览"); }
             };
             View.Loaded += loaded;
             return Task.FromResult(true);
