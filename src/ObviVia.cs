@@ -66,7 +66,7 @@ if(File.Exists(Json.S(item,"local",""))&&MessageBox.Show(this,"覆盖现有文�
 await client.DownloadAsync(Json.S(item,"remote",""),Json.S(item,"local",""),progress,cancel.Token,Json.S(item,"sha256",""),Json.S(item,"id",""));
 }
 item["status"]="completed";item["detail"]="校验完成";
-}catch(OperationCanceledException){item["status"]="paused";item["detail"]="可稍后继续";journal.Save();break;}
+}catch(OperationCanceledException){item["status"]="paused";item["detail"]="可稍后继续";journal.Save();if(cancel.IsCancellationRequested)break;}
 catch(Exception e){item["status"]="failed";item["detail"]=ApiClient.DescribeError(e);}
 journal.Save();
 if(journal==transferJournal)UpdateQueueSummary();

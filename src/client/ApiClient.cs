@@ -192,7 +192,7 @@ namespace ObmeTia
                                     {
                                         long received = Json.L(data, "received", -1);
                                         if (received <= offset || received > stream.Length) throw new System.IO.InvalidDataException("服务器返回了无效的已接收位置。");
-                                        offset = received; staleReads = 0;
+                                        offset = received; stream.Position = offset; staleReads = 0;
                                         if (progress != null) progress.Report((int)(offset * 100 / stream.Length));
                                     }
                                 }
@@ -259,8 +259,8 @@ namespace ObmeTia
                                     start = 0; long length = response.Content.Headers.ContentLength ?? -1;
                                     expected = length;
                                 }
-                                var drive = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(parent));
-                                if (expected >= 0 && drive.AvailableFreeSpace < expected - start + 16 * 1048576L) throw new System.IO.IOException("本机磁盘可用空间不足");
+                                string root = System.IO.Path.GetPathRoot(parent);
+                                if (expected >= 0 && !root.StartsWith(@"\\") && new System.IO.DriveInfo(root).AvailableFreeSpace < expected - start + 16 * 1048576L) throw new System.IO.IOException("本机磁盘可用空间不足");
                                 long position = start;
                                 using (var source = await response.Content.ReadAsStreamAsync())
                                 using (var destinationFile = new System.IO.FileStream(partial, start == 0 ? System.IO.FileMode.Create : System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.None))

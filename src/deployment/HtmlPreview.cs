@@ -73,7 +73,7 @@ namespace ObmeTia
             loaded = async (s, e) => {
                 View.Loaded -= loaded;
                 try { using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40))) await Load(html, timeout.Token); }
-                catch (OperationCanceledException) { }
+                catch (OperationCanceledException) { if (!disposed) MessageBox.Show("网页预览超时，请下载后查看。", "文件预览"); }
                 catch (Exception error) { MessageBox.Show("网页预览失败：" + error.Message, "文件预览"); }
             };
             View.Loaded += loaded;

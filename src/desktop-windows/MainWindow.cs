@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window
         conversations.BorderThickness = new(0); conversations.Background = Brushes.Transparent;
         conversations.SelectionChanged += async (_, _) => { if (suppressFilterChange || conversations.SelectedIndex < 0) return; await OpenConversation(conversations.SelectedIndex); };
         sidebar.Children.Add(conversations);
-        var logout = Btn("退出登录", Brushes.Transparent, Brushes.DimGray); logout.Margin = new(12); logout.Click += async (_, _) => await Logout();
+        var logout = Btn("退出登录", Brushes.Transparent, Brushes.DimGray); logout.Margin = new(12); logout.Click += async (_, _) => { try { await Logout(); } catch (Exception ex) { HandleApiError(ex); } };
         DockPanel.SetDock(logout, Dock.Bottom); sidebar.Children.Add(logout);
         var right = new DockPanel(); Grid.SetColumn(right, 1); shell.Children.Add(right);
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(18, 12, 18, 8) };
@@ -67,7 +67,7 @@ public sealed partial class MainWindow : Window
         var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         var pick = Btn("选择本地文件", Pale, Brushes.Black); pick.Click += (_, _) => PickFiles(); actions.Children.Add(pick);
         var transfer = Btn("从中转文件选择", Pale, Brushes.Black); transfer.Margin = new(8, 0, 0, 0);
-        transfer.Click += async (_, _) => await PickTransfer(); actions.Children.Add(transfer);
+        transfer.Click += async (_, _) => { try { await PickTransfer(); } catch (Exception ex) { HandleApiError(ex); } }; actions.Children.Add(transfer);
         send = Btn("发送", Blue, Brushes.White); send.Margin = new(8, 0, 0, 0); send.Click += async (_, _) => await SendMessage(); actions.Children.Add(send);
         bottom.Children.Add(actions);
         sidebar.Children.Remove(conversations); sidebar.Children.Add(conversations);
@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window
         var body = await api!.Get("/chat/files");
         if (epoch != listEpoch) return;
         var loaded = Json.A(body, "data").Select(Json.D).ToList();
-        var tunnel = Json.D(body["tunnel"]);
+        var tunnel = Json.O(body, "tunnel");
         BatchPickerDlg.PickerLabels = L("transferPanelSubtitle", "查看此设备附带的本地文件和中转文件");
         var selected = BatchPickerDlg.ChooseTransfers(this, loaded, tunnel, attachedTransfers).ToDictionary(x => Json.S(x, "id"));
         var stillLoaded = loaded.Select(f => Json.S(f, "id")).Intersect(attachedTransfers.Select(t => Json.S(t, "id")));
@@ -221,12 +221,12 @@ public sealed partial class MainWindow : Window
                 var rows = versions.Select(v => new ListBoxItem { Content = "v" + Json.S(v, "version_number") + " · " + Json.S(v, "filename") + " · " + SizeText(Json.L(v, "size", 0)) + "\n" + DateTimeOffset.FromUnixTimeMilliseconds(Json.L(v, "created_at", 0)).ToLocalTime(), Padding = new(8), Margin = new(0, 0, 0, 5) }).ToList();
                 var w = RuleWin("产物历史 · " + Json.S(f, "name"), 520, 360);
                 var list = new ListBox { BorderThickness = new(0, 0, 0, 1), BorderBrush = BorderBrushC }; foreach (var r in rows) list.Items.Add(r);
-                var restore = Btn("恢复所选版本", Pale, Brushes.Black); restore.Click += async (_, _) =>
+                var restore = Btn("恢复所选版本", Pale, Brushes.Black, async () =>
                 {
                     if (list.SelectedIndex < 0) return; int i = list.SelectedIndex; var version = versions[i];
                     await api.Post("/artifacts/" + Json.S(f, "id") + "/restore", new Dictionary<string, object?> { { "artifact_version", Json.S(version, "id") } });
                     w.Close(); await ReloadMessages();
-                };
+                });
                 var root = new DockPanel { Margin = new(12) }; DockPanel.SetDock(restore, Dock.Bottom); root.Children.Add(restore); root.Children.Add(list); w.Content = root; w.Show();
             }));
             messages.Children.Add(actions); AddThumbnail(f);

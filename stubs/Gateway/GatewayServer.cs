@@ -35,6 +35,8 @@ namespace Gateway
         int sequence;
 
         public Uri Origin { get; }
+        /// <summary>Most bytes kept of one upload chunk; a real server may acknowledge less than it was sent.</summary>
+        public long ChunkLimit = long.MaxValue;
 
         GatewayServer(int port, string user, string password)
         {
@@ -251,7 +253,7 @@ namespace Gateway
             if (found == null || found.Owner != session.User || found.Kind != kind) throw new Failure(404, "上传不存在");
             if (method == "POST" && parts.Length == 4 && parts[3] == "chunk")
             {
-                var data = new MemoryStream(); request.InputStream.CopyTo(data);
+                var data = new MemoryStream(); request.InputStream.CopyTo(data); if (data.Length > ChunkLimit) data.SetLength(ChunkLimit);
                 lock (gate)
                 {
                     if (request.Headers["X-Upload-Offset"] != found.Data.Length.ToString()) throw new Failure(409, "上传位置不一致", new Dictionary<string, object> { { "expectedOffset", found.Data.Length } });

@@ -98,6 +98,20 @@ public class GatewayTests : IDisposable
     }
 
     [Fact]
+    public async Task UploadGoesOnFromWhereAPartlyAcknowledgedChunkEnds()
+    {
+        var content = new byte[1000000]; new Random(9).NextBytes(content);
+        gateway.ChunkLimit = 300000;
+        using (var client = await SignedIn())
+        {
+            var file = await Transfer(client, content);
+            var copy = Path.Combine(folder, "copy.bin");
+            await client.DownloadAsync(Json.S(file, "downloadUrl"), copy, null, CancellationToken.None, Json.S(file, "sha256"), null);
+            Assert.Equal(content, File.ReadAllBytes(copy));
+        }
+    }
+
+    [Fact]
     public async Task DownloadResumesFromAPartialFile()
     {
         var content = new byte[1000000]; new Random(3).NextBytes(content);

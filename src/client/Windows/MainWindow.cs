@@ -96,19 +96,19 @@ public sealed partial class MainWindow:Window{
   {var w=PanelWindow("本机文本编辑器",out var panel);w.Width=780;w.Height=650;var path=new TextBox();var text=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.NoWrap,FontFamily=Theme.MonospaceFontFamily,MinHeight=420};
   panel.Children.Add(T("路径（将自动限制在："+grant.Root+"）",13,color:Brushes.SlateGray,bottom:8));panel.Children.Add(path);panel.Children.Add(T("列出文件",14,FontWeights.SemiBold));var picker=new ComboBox{Margin=new Thickness(0,0,0,8)};panel.Children.Add(picker);
   Button b(string t){var x=ActionButton(t,()=>Task.CompletedTask);panel.Children.Add(x);return x;}
-  b("列出文件").Click+=async(_,__)=>{var r=await client.Get<Dictionary<string,object?>>("/api/local/list",new(){["grantId"]=grant.Id,["path"]=path.Text});int epoch=viewEpoch;if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");path.Text=Json.S(r,"path",path.Text);picker.Items.Clear();foreach(var n in Json.A(r,"names"))picker.Items.Add(Json.S(n));if(picker.Items.Count>0)picker.SelectedIndex=0;};
+  b("列出文件").Click+=async(_,__)=>{try{int epoch=viewEpoch;var r=await client.Get<Dictionary<string,object?>>("/api/local/list",new(){["grantId"]=grant.Id,["path"]=path.Text});if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");path.Text=Json.S(r,"path",path.Text);picker.Items.Clear();foreach(var n in Json.A(r,"names"))picker.Items.Add(Json.S(n));if(picker.Items.Count>0)picker.SelectedIndex=0;}catch(Exception ex){HandleApiError(ex);}};
   b("使用选中文件").Click+=(_,__)=>{if(picker.SelectedItem is string n)path.Text=Path.Combine(path.Text,n);};
-  b("打开文件").Click+=async(_,__)=>{var r=await client.Get<Dictionary<string,object?>>("/api/local/read",new(){["grantId"]=grant.Id,["path"]=path.Text});int epoch=viewEpoch;if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");path.Text=Json.S(r,"path",path.Text);text.Text=Json.S(r,"text");};
+  b("打开文件").Click+=async(_,__)=>{try{int epoch=viewEpoch;var r=await client.Get<Dictionary<string,object?>>("/api/local/read",new(){["grantId"]=grant.Id,["path"]=path.Text});if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");path.Text=Json.S(r,"path",path.Text);text.Text=Json.S(r,"text");}catch(Exception ex){HandleApiError(ex);}};
   var edit=new[]{b("保存文件"),b("新建文件"),b("重命名"),b("移动"),b("创建文件夹"),b("复制文件"),b("删除")};
-  edit[0].Click+=async(_,__)=>{if(MessageBox.Show("当前 Windows 文本编辑器不能执行 UTF-8/BOM 或换行符转换。继续保存会完全按原样写入全部文本与原编码，非 UTF-8 文本不会丢失。是否继续？","本机文本编辑器",MessageBoxButton.OKCancel,MessageBoxImage.Warning)!=MessageBoxResult.OK)return;await client.Post<Dictionary<string,object?>>("/api/local/write",new(){["grantId"]=grant.Id,["path"]=path.Text,["text"]=text.Text,["confirmUtf8Bom"]=true});};
-  edit[1].Click+=async(_,__)=>{await client.Post<Dictionary<string,object?>>("/api/local/write",new(){["grantId"]=grant.Id,["path"]=path.Text,["text"]=text.Text});};
-  edit[2].Click+=async(_,__)=>{int epoch=viewEpoch;if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");};
-  edit[3].Click+=async(_,__)=>await client.Post<Dictionary<string,object?>>("/api/local/move",new(){["grantId"]=grant.Id,["originalPath"]=path.Text,["destinationPath"]=path.Text});
-  edit[4].Click+=async(_,__)=>await client.Post<Dictionary<string,object?>>("/api/local/mkdir",new(){["grantId"]=grant.Id,["path"]=System.IO.Path.GetDirectoryName(path.Text)??grant.Root,["leaf"]=System.IO.Path.GetFileName(path.Text)});
-  edit[5].Click+=async(_,__)=>await client.Post<Dictionary<string,object?>>("/api/local/move",new(){["grantId"]=grant.Id,["originalPath"]=path.Text,["destinationPath"]=Path.ChangeExtension(path.Text,null)+"-copy"+Path.GetExtension(path.Text)});
-  edit[6].Click+=async(_,__)=>{if(MessageBox.Show("确定删除该本机文件或文件夹？此操作无恢复点。","本机访问",MessageBoxButton.OKCancel)==MessageBoxResult.OK)await client.Post<Dictionary<string,object?>>("/api/local/delete",new(){["grantId"]=grant.Id,["path"]=path.Text});};
+  edit[0].Click+=async(_,__)=>{try{if(MessageBox.Show("当前 Windows 文本编辑器不能执行 UTF-8/BOM 或换行符转换。继续保存会完全按原样写入全部文本与原编码，非 UTF-8 文本不会丢失。是否继续？","本机文本编辑器",MessageBoxButton.OKCancel,MessageBoxImage.Warning)!=MessageBoxResult.OK)return;await client.Post<Dictionary<string,object?>>("/api/local/write",new(){["grantId"]=grant.Id,["path"]=path.Text,["text"]=text.Text,["confirmUtf8Bom"]=true});}catch(Exception ex){HandleApiError(ex);}};
+  edit[1].Click+=async(_,__)=>{try{await client.Post<Dictionary<string,object?>>("/api/local/write",new(){["grantId"]=grant.Id,["path"]=path.Text,["text"]=text.Text});}catch(Exception ex){HandleApiError(ex);}};
+  edit[2].Click+=async(_,__)=>{try{int epoch=viewEpoch;if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");}catch(Exception ex){HandleApiError(ex);}};
+  edit[3].Click+=async(_,__)=>{try{var target=Prompt("移动","目标路径",path.Text);if(target!=null)await client.Post<Dictionary<string,object?>>("/api/local/move",new(){["grantId"]=grant.Id,["originalPath"]=path.Text,["destinationPath"]=target.Trim()});}catch(Exception ex){HandleApiError(ex);}};
+  edit[4].Click+=async(_,__)=>{try{await client.Post<Dictionary<string,object?>>("/api/local/mkdir",new(){["grantId"]=grant.Id,["path"]=System.IO.Path.GetDirectoryName(path.Text)??grant.Root,["leaf"]=System.IO.Path.GetFileName(path.Text)});}catch(Exception ex){HandleApiError(ex);}};
+  edit[5].Click+=async(_,__)=>{try{await client.Post<Dictionary<string,object?>>("/api/local/copy",new(){["grantId"]=grant.Id,["originalPath"]=path.Text,["destinationPath"]=Path.ChangeExtension(path.Text,null)+"-copy"+Path.GetExtension(path.Text)});}catch(Exception ex){HandleApiError(ex);}};
+  edit[6].Click+=async(_,__)=>{try{if(MessageBox.Show("确定删除该本机文件或文件夹？此操作无恢复点。","本机访问",MessageBoxButton.OKCancel)==MessageBoxResult.OK)await client.Post<Dictionary<string,object?>>("/api/local/delete",new(){["grantId"]=grant.Id,["path"]=path.Text});}catch(Exception ex){HandleApiError(ex);}};
   panel.Children.Add(T("文本内容",14,FontWeights.SemiBold,top:14,bottom:6));panel.Children.Add(text);Border sizeBorder;var perm=BuildLocalPermissionsPanel(grant.Mode,grant.Root,out sizeBorder);panel.Children.Add(perm);
-  try{var r=await client.Get<Dictionary<string,object?>>("/api/local/list",new(){["grantId"]=grant.Id,["path"]=grant.Root});int epoch=viewEpoch;if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");PopulateLocalPermissions(perm,sizeBorder,r);}catch{}
+  try{int epoch=viewEpoch;var r=await client.Get<Dictionary<string,object?>>("/api/local/list",new(){["grantId"]=grant.Id,["path"]=grant.Root});if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id||!SameLocal(id,client,grant)||epoch!=viewEpoch)throw new InvalidOperationException("本机授权已更新，已取消当前操作。");PopulateLocalPermissions(perm,sizeBorder,r);}catch{}
   w.Show();}
  async Task ExecuteLocalCode(string script){
   if(current==null||api==null||api.AccessMode!=AccessMode.FullLocal)throw new InvalidOperationException("请先选择本机完全访问授权并保存");
@@ -124,8 +124,9 @@ public sealed partial class MainWindow:Window{
   var process=Process.Start(start)??throw new InvalidOperationException("无法启动经认证的执行器");
   process.StandardInput.Write(script);process.StandardInput.Close();
   Append("assistant","已在本机开始执行经过你确认且已获得 Windows 进程身份认证的脚本，运行期间请不要关闭当前登录会话。");
-  string output=await process.StandardOutput.ReadToEndAsync(),error=await process.StandardError.ReadToEndAsync();bool done=process.WaitForExit(600000);
+  var outputRead=process.StandardOutput.ReadToEndAsync();var errorRead=process.StandardError.ReadToEndAsync();bool done=await Task.Run(()=>process.WaitForExit(600000));try{File.Delete(file);}catch(IOException){}
   if(!done){try{process.Kill();}catch{}Append("assistant","本机脚本超过 10 分钟仍未完成，已经停止等待并终止再生程序与所有后代进程。请检查本机状态后再次提交修正后的脚本；请勿在不确定发生了什么时重复运行有副作用的脚本。");bool child=File.Exists(QueuedExecutor.Path(script));Append("system","通知：本机脚本超时；如果它已创建再生进程，该进程会等登录退出后再尝试立即执行工作，并且不会再次被 Bridge 提交。"+(child?"当前历史中已存在再生进程的执行队列文件。":"尚未检测到再生进程，正在观察。"));return;}
+  string output=await outputRead,error=await errorRead;
   var result=new Dictionary<string,object?>{["approvedRuntime"]=true,["exitCode"]=process.ExitCode,["stdoutUtf8"]=output,["stderrUtf8"]=error};
   string countText=Json.S(script.Split('\n')[0],"PromptCount","-1");if(!int.TryParse(countText,out int submit))throw new InvalidOperationException("已拒绝結果：脚本没有经过认证的提交计数");
   await api.Post<Dictionary<string,object?>>("/api/chat/local-result",new(){["conversationId"]=Json.S(current,"id",""),["result"]=result,["submitCount"]=submit});
@@ -142,10 +143,10 @@ public sealed partial class MainWindow:Window{
    Append("user","仅提取图片中的文字 · 本机 OCR");
    message=Message("assistant","");var bubble=(Border)message.Value.Panel.Parent!;bubble.Child=null;var details=Toolbar(new (string,Func<Task>)[]{("复制",async()=>Copy(message.Value.Text.Text)),("重新生成",async()=>{}),("新建对话",async()=>NewConversation()),("更多",async()=>MessageBox.Show("本条消息来自手动 OCR。识别可能不完整，可编辑后使用 +1 上传或发送。",DisplayName,MessageBoxButton.OK))});bubble.Child=new StackPanel{Children={message.Value.Panel,details}};ScrollDown();
    var grant=new LocalAccess(paths.Length==0?LocalMode.Off:LocalMode.ReadWrite,paths.Length==0?"":Path.GetFullPath(Path.GetDirectoryName(paths[0])!));
-   localGrants[id]=grant;message.Value.Text.Text="使用 Windows 10/11 自带 OCR 引擎…";
+   if(!localGrants.ContainsKey(id))localGrants[id]=grant;message.Value.Text.Text="使用 Windows 10/11 自带 OCR 引擎…";
    tool=await ToolRunner.Run(id,"ocr.image",new(){["paths"]=paths},api,mine.Token,p=>{SetProgress(true,false);});if(generation!=viewEpoch)return;
    string ocrText=Json.S(Json.From(tool),"text","(没有识别到文字)");if(string.IsNullOrWhiteSpace(ocrText))ocrText="(没有识别到文字)";
-   localGrants[id]=new LocalAccess(LocalMode.Programmatic,"");
+   if(localGrants.TryGetValue(id,out var held)&&ReferenceEquals(held,grant))localGrants[id]=new LocalAccess(LocalMode.Programmatic,"");
    var editor=new TextBox{Text=ocrText,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MaxHeight=300,Margin=new Thickness(0,10,0,0)};
    message.Value.Text.Text="";message.Value.Panel.Children.Insert(0,editor);message.Value.Panel.Children.Insert(1,new TextBlock{Text="OCR 是可选操作，不会自动上传图片或占用 +1 次数。提取的文字可校对、追问，并在你需要时点击 + 打开上传对话框（之后才进行上传与转换并从 +1 扣次数）。若要让 AI 编辑图片，请重新添加图片后选择“分析图片”。",FontSize=12,Foreground=Brushes.SlateGray,TextWrapping=TextWrapping.Wrap});
    details.Children.Insert(0,Btn("使用此文本",Blue,Brushes.White,async()=>{input.Text=string.IsNullOrWhiteSpace(input.Text)?editor.Text:input.Text.TrimEnd()+"\n"+editor.Text;Status("OCR 文本已填入输入框。需要使用 +1 上传时请再点 + 确认。");}));
@@ -156,13 +157,14 @@ public sealed partial class MainWindow:Window{
   catch(Exception error){Status("本地 OCR 不可用: "+error.Message);Append("system","本地 OCR 没有完成，已停止。未确认上传的识别文字不会进入上下文、服务器或 +1 次数。");}
   finally{SetProgress(false,false);if(ReferenceEquals(operation,mine))operation=null;}
  }
- async Task SpeechInput(){if(operation!=null)return;if(Environment.OSVersion.Version.Major<10){Status("语音输入需要 Windows 10 或更新版本。");return;}var mine=operation=new CancellationTokenSource();var generation=viewEpoch;SpeechRecognitionEngine? speech=null;try{speech=new SpeechRecognitionEngine(System.Globalization.CultureInfo.GetCultureInfo("zh-CN"));}catch(Exception error){Status("无法启动 Windows 语音识别："+error.Message);return;}using(speech){
+ async Task SpeechInput(){if(operation!=null)return;if(Environment.OSVersion.Version.Major<10){Status("语音输入需要 Windows 10 或更新版本。");return;}var generation=viewEpoch;SpeechRecognitionEngine? speech=null;try{speech=new SpeechRecognitionEngine(System.Globalization.CultureInfo.GetCultureInfo("zh-CN"));}catch(Exception error){Status("无法启动 Windows 语音识别："+error.Message);return;}using(speech){
   speech.LoadGrammar(new DictationGrammar());speech.SetInputToDefaultAudioDevice();if(speech.RecognizerInfo.Culture.Name!="zh-CN"&&speech.RecognizerInfo.Culture.TwoLetterISOLanguageName!="zh"){Status("未找到中文语音识别语言包。请在 Windows 语言设置中添加并安装中文语言包、启用语音识别。");return;}
   speech.SpeechRecognitionRejected+=(_,__)=>Status("没有识别到清晰语音，请靠近麦克风后再试，或直接输入文字。");
   input.Text=(string.IsNullOrWhiteSpace(input.Text)?"":input.Text.TrimEnd()+"\n")+"正在听写，可直接继续输入。再次点击 🎙 停止并保留文字。";
   Status("正在使用 Windows 离线语音识别转写为文字…");
   var marker="正在听写，可直接继续输入。再次点击 🎙 停止并保留文字。";
   speech.SpeechRecognized+=(_,e)=>At(delegate{if(generation==viewEpoch&&!string.IsNullOrWhiteSpace(e.Result.Text))input.Text=input.Text.Replace(marker,"").TrimEnd()+"\n"+e.Result.Text;});
+  var mine=operation=new CancellationTokenSource();
   try{speech.RecognizeAsync(RecognizeMode.Multiple);await Host.Delay(TimeSpan.FromSeconds(45),mine.Token);speech.RecognizeAsyncStop();input.Text=input.Text.Replace(marker,"").Trim('\n');if(generation==viewEpoch)Status("语音已转换为文字；你可以点击 🎙 再次声明以继续。");}
   catch(OperationCanceledException){if(generation==viewEpoch&&input.Text.Contains(marker))input.Text=input.Text.Replace(marker,"").TrimEnd('\n');throw;}
   finally{if(ReferenceEquals(operation,mine))operation=null;}}}

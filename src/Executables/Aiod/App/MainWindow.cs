@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
     {
         if (sending || api == null) return;
         var client = api;
-        int epoch = viewEpoch, seq = 0;
+        int epoch = viewEpoch, seq = 0, fills = 0;
         bool closed = false;
         var picked = new Dictionary<string, Dictionary<string, object?>>();
         var window = new Window { Owner = this, Title = "选择中转文件", Width = 680, Height = 510, WindowStartupLocation = WindowStartupLocation.CenterOwner };
@@ -43,8 +43,8 @@ public sealed partial class MainWindow : Window
         var rows = new StackPanel(); var scroll = new ScrollViewer { Content = rows, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }; root.Children.Add(scroll);
         Func<string, Task>? load = null; Button? personal = null, shared = null;
         async Task Fill(Func<int, uint, Task<(Dictionary<string, object?>[], uint)>> get)
-        { rows.Children.Clear(); uint offset = 0; bool more = true; while (more && !closed)
-        { var (batch, next) = await get(Api.BrowserPageSize, offset); if (closed) return;
+        { int fill = ++fills; rows.Children.Clear(); uint offset = 0; bool more = true; while (more && !closed)
+        { var (batch, next) = await get(Api.BrowserPageSize, offset); if (closed || fill != fills) return;
         if (batch.Length == 0) { rows.Children.Add(T("这里还没有文件", 12, FontWeights.Normal, Brushes.SlateGray)); break; }
         foreach (var o in batch) { if (Dict(o, "isFolder")) { string folderId = Text(o, "id"); string label = "📁  " + Text(o, "originalName"); var row = new Grid { Margin = new Thickness(0, 4, 0, 4) }; row.ColumnDefinitions.Add(new ColumnDefinition()); row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); var button = Btn(label, PanelBrush, null, false, HorizontalAlignment.Stretch, 34); button.HorizontalContentAlignment = HorizontalAlignment.Left; Grid.SetColumn(button, 0); row.Children.Add(button); button.Click += async (_, _) => await load!("personal:" + folderId); var remove = Btn("删除", RedBrush, Brushes.White, false, HorizontalAlignment.Left, 30); remove.Margin = new Thickness(8, 2, 0, 2); Grid.SetColumn(remove, 1); row.Children.Add(remove);
         remove.Click += async (_, _) => {
@@ -122,6 +122,7 @@ public sealed partial class MainWindow : Window
             try { bytes = await client.GetBytes(url); if (!valid()) return; if (downloadName.ToLowerInvariant().EndsWith(".svg") || ImageFile.SupportedMagic(bytes)) { System.IO.File.WriteAllBytes(preview, bytes); if (!valid()) return; var bitmap = new BitmapImage(); bitmap.BeginInit(); bitmap.UriSource = new Uri(preview); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.Rotation = Config.Rotation switch { 90 => Rotation.Rotate90, 180 => Rotation.Rotate180, 270 => Rotation.Rotate270, _ => Rotation.Rotate0 }; bitmap.EndInit(); image.Source = bitmap; image.Width = 700 * zoom.Value / 100; viewer.Content = image; label.Text = "图片已预览"; }
         else label.Text="图片格式不可预览"; }
         catch (Exception error) { label.Text = "图片预览失败：" + error.Message; }
+        finally { try { System.IO.File.Delete(preview); } catch (IOException) { } }
         }
         else if(File.IsHtmlText(url,downloadName))
         {
