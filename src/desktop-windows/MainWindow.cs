@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window
         conversations.BorderThickness = new(0); conversations.Background = Brushes.Transparent;
         conversations.SelectionChanged += async (_, _) => { if (suppressFilterChange || conversations.SelectedIndex < 0) return; await OpenConversation(conversations.SelectedIndex); };
         sidebar.Children.Add(conversations);
-        var logout = Btn("退出登录", Brushes.Transparent, Brushes.DimGray); logout.Margin = new(12); logout.Click += async (_, _) => { try { await Logout(); } catch (Exception ex) { HandleApiError(ex); } };
+        var logout = Btn("退出登录", Brushes.Transparent, Brushes.DimGray, Logout); logout.Margin = new(12);
         DockPanel.SetDock(logout, Dock.Bottom); sidebar.Children.Add(logout);
         var right = new DockPanel(); Grid.SetColumn(right, 1); shell.Children.Add(right);
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(18, 12, 18, 8) };
@@ -66,8 +66,8 @@ public sealed partial class MainWindow : Window
         filesText.Foreground = Brushes.DimGray; filesText.TextWrapping = TextWrapping.Wrap; bottom.Children.Add(filesText);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         var pick = Btn("选择本地文件", Pale, Brushes.Black); pick.Click += (_, _) => PickFiles(); actions.Children.Add(pick);
-        var transfer = Btn("从中转文件选择", Pale, Brushes.Black); transfer.Margin = new(8, 0, 0, 0);
-        transfer.Click += async (_, _) => { try { await PickTransfer(); } catch (Exception ex) { HandleApiError(ex); } }; actions.Children.Add(transfer);
+        var transfer = Btn("从中转文件选择", Pale, Brushes.Black, PickTransfer); transfer.Margin = new(8, 0, 0, 0);
+        actions.Children.Add(transfer);
         send = Btn("发送", Blue, Brushes.White); send.Margin = new(8, 0, 0, 0); send.Click += async (_, _) => await SendMessage(); actions.Children.Add(send);
         bottom.Children.Add(actions);
         sidebar.Children.Remove(conversations); sidebar.Children.Add(conversations);
