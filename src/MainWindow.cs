@@ -162,9 +162,9 @@ public sealed partial class MainWindow:Window{
   input.Text=(string.IsNullOrWhiteSpace(input.Text)?"":input.Text.TrimEnd()+"\n")+"正在听写，可直接继续输入。再次点击 🎙 停止并保留文字。";
   Status("正在使用 Windows 离线语音识别转写为文字…");
   var marker="正在听写，可直接继续输入。再次点击 🎙 停止并保留文字。";
-  speech.SpeechRecognized+=(_,e)=>At(delegate{if(generation==viewEpoch&&!string.IsNullOrWhiteSpace(e.Result.Text))input.Text=input.Text.Replace(marker,"").TrimEnd()+"\n"+e.Result.Text;});
+  speech.SpeechRecognized+=(_,e)=>Dispatcher.BeginInvoke((Action)delegate{if(generation==viewEpoch&&!string.IsNullOrWhiteSpace(e.Result.Text))input.Text=input.Text.Replace(marker,"").TrimEnd()+"\n"+e.Result.Text;});
   var mine=operation=new CancellationTokenSource();
-  try{speech.RecognizeAsync(RecognizeMode.Multiple);await Host.Delay(TimeSpan.FromSeconds(45),mine.Token);speech.RecognizeAsyncStop();input.Text=input.Text.Replace(marker,"").Trim('\n');if(generation==viewEpoch)Status("语音已转换为文字；你可以点击 🎙 再次声明以继续。");}
+  try{speech.RecognizeAsync(RecognizeMode.Multiple);await Task.Delay(TimeSpan.FromSeconds(45),mine.Token);speech.RecognizeAsyncStop();input.Text=input.Text.Replace(marker,"").Trim('\n');if(generation==viewEpoch)Status("语音已转换为文字；你可以点击 🎙 再次声明以继续。");}
   catch(OperationCanceledException){if(generation==viewEpoch&&input.Text.Contains(marker))input.Text=input.Text.Replace(marker,"").TrimEnd('\n');throw;}
   finally{if(ReferenceEquals(operation,mine))operation=null;}}}
  public MainWindow(bool headless=false){

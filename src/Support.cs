@@ -121,11 +121,6 @@ namespace ObmeTia
         internal static Encoding Get() => new UTF8Encoding(false, true);
     }
 
-    internal static class Host
-    {
-        internal static Task Delay(TimeSpan delay, CancellationToken token) => Task.Delay(delay, token);
-    }
-
     internal static class Nonce
     {
         internal static string New()
