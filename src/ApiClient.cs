@@ -320,7 +320,6 @@ namespace ObmeTia
         private readonly HttpClientHandler handler;
         public const int BrowserPageSize = 100;
         public string Base => Origin.GetLeftPart(UriPartial.Authority);
-        public string Token => CsrfToken;
         public CookieContainer Cookies => cookies;
         public AccessMode AccessMode { get; set; }
         public HttpMessageHandler HttpHandler => new OriginHandler(this);
@@ -330,11 +329,8 @@ namespace ObmeTia
             if (!string.IsNullOrEmpty(token)) CsrfToken = token;
         }
 
-        public static string Message(Exception error) => DescribeError(error);
-        public static string Downloadable(string url) => FileHost.Strip(url);
         public static string BinaryUrl(string url) => url.Split('#')[0];
 
-        public System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, object>> Get(string path) => GetAsync(path);
         public System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, object>> Post(string path, object body) => PostAsync(path, body is string text ? Json.Object(text) : body);
         public System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, object>> Post(string path, string[] keys, params object[] values)
         {

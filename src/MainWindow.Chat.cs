@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
             try { if (api != null) await api.Post("/auth/cancel", "{}"); } catch { }
             try { await WebAuthn.Run("cancel", "{}"); } catch { }
             loginStatus.Text = "登录失败，请重试";
-            MessageBox.Show(ApiClient.Message(failure), Title);
+            MessageBox.Show(ApiClient.DescribeError(failure), Title);
         }
     }
 
@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
     {
         if (sending) { Status("请等待当前任务完成"); return; }
         var epoch = ++listEpoch;
-        var body = await api!.Get("/chat/files");
+        var body = await api!.GetAsync("/chat/files");
         if (epoch != listEpoch) return;
         var loaded = Json.A(body, "data").Select(Json.D).ToList();
         var tunnel = Json.O(body, "tunnel");
@@ -212,15 +212,15 @@ public sealed partial class MainWindow : Window
             var actions = new WrapPanel();
             actions.Children.Add(ActionButton("↓ " + Json.S(f, "name") + " · " + SizeText(Json.L(f, "size", 0)), async () => await DownloadArtifact(f)));
             string url = Json.S(f, "url");
-            actions.Children.Add(ActionButton("预览", async () => { using var preview = await Http.SendAsync(new(HttpMethod.Get, api!.Base + url) { Headers = { Authorization = new("Bearer", api.Token) } }); var d = await preview.Content.ReadAsStringAsync(); string ctl = "<!doctype html><meta charset=utf-8><meta name=\"referrer\" content=\"no-referrer\"><meta http-equiv=\"Content-Security-Policy\" content=\"" + HtmlPreview.Policy + "\">"; new PreviewDlg(Json.S(f, "name"), (Json.S(f, "mime_type").Contains("svg") ? ctl + d : ctl + "<pre style='white-space:pre-wrap;text-align:left;padding:14px;font:14px Consolas,monospace'>" + WebUtility.HtmlEncode(d) + "</pre>")).ShowDialog(); }));
+            actions.Children.Add(ActionButton("预览", async () => { using var preview = await api!.SendAsync(new(HttpMethod.Get, api.Base + url) { Headers = { Authorization = new("Bearer", api.CsrfToken) } }); var d = await preview.Content.ReadAsStringAsync(); string ctl = "<!doctype html><meta charset=utf-8><meta name=\"referrer\" content=\"no-referrer\"><meta http-equiv=\"Content-Security-Policy\" content=\"" + HtmlPreview.Policy + "\">"; new PreviewDlg(Json.S(f, "name"), (Json.S(f, "mime_type").Contains("svg") ? ctl + d : ctl + "<pre style='white-space:pre-wrap;text-align:left;padding:14px;font:14px Consolas,monospace'>" + WebUtility.HtmlEncode(d) + "</pre>")).ShowDialog(); }));
             actions.Children.Add(ActionButton("重命名", () => RenameArtifact(f, url)));
             actions.Children.Add(ActionButton("版本历史", async () =>
             {
-                var body = await api!.Get("/artifacts/" + Json.S(f, "id") + "/versions");
+                var body = await api!.GetAsync("/artifacts/" + Json.S(f, "id") + "/versions");
                 var versions = Json.A(body, "data").Select(Json.D).ToList();
                 var rows = versions.Select(v => new ListBoxItem { Content = "v" + Json.S(v, "version_number") + " · " + Json.S(v, "filename") + " · " + SizeText(Json.L(v, "size", 0)) + "\n" + DateTimeOffset.FromUnixTimeMilliseconds(Json.L(v, "created_at", 0)).ToLocalTime(), Padding = new(8), Margin = new(0, 0, 0, 5) }).ToList();
-                var w = RuleWin("产物历史 · " + Json.S(f, "name"), 520, 360);
-                var list = new ListBox { BorderThickness = new(0, 0, 0, 1), BorderBrush = BorderBrushC }; foreach (var r in rows) list.Items.Add(r);
+                var w = OwnedWindow("产物历史 · " + Json.S(f, "name"), 520, 360);
+                var list = new ListBox { BorderThickness = new(0, 0, 0, 1), BorderBrush = LineBrush }; foreach (var r in rows) list.Items.Add(r);
                 var restore = Btn("恢复所选版本", Pale, Brushes.Black, async () =>
                 {
                     if (list.SelectedIndex < 0) return; int i = list.SelectedIndex; var version = versions[i];

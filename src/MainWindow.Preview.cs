@@ -18,8 +18,6 @@ using Microsoft.Win32;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage;
-using Api = ObmeTia.ApiClient;
-using File = ObmeTia.FileKinds;
 
 namespace ObmeTia;
 
@@ -44,17 +42,17 @@ public sealed partial class MainWindow : Window
         Func<string, Task>? load = null; Button? personal = null, shared = null;
         async Task Fill(Func<int, uint, Task<(Dictionary<string, object?>[], uint)>> get)
         { int fill = ++fills; rows.Children.Clear(); uint offset = 0; bool more = true; while (more && !closed)
-        { var (batch, next) = await get(Api.BrowserPageSize, offset); if (closed || fill != fills) return;
+        { var (batch, next) = await get(ApiClient.BrowserPageSize, offset); if (closed || fill != fills) return;
         if (batch.Length == 0) { rows.Children.Add(T("这里还没有文件", 12, FontWeights.Normal, Brushes.SlateGray)); break; }
-        foreach (var o in batch) { if (Dict(o, "isFolder")) { string folderId = Text(o, "id"); string label = "📁  " + Text(o, "originalName"); var row = new Grid { Margin = new Thickness(0, 4, 0, 4) }; row.ColumnDefinitions.Add(new ColumnDefinition()); row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); var button = Btn(label, PanelBrush, null, false, HorizontalAlignment.Stretch, 34); button.HorizontalContentAlignment = HorizontalAlignment.Left; Grid.SetColumn(button, 0); row.Children.Add(button); button.Click += async (_, _) => await load!("personal:" + folderId); var remove = Btn("删除", RedBrush, Brushes.White, false, HorizontalAlignment.Left, 30); remove.Margin = new Thickness(8, 2, 0, 2); Grid.SetColumn(remove, 1); row.Children.Add(remove);
+        foreach (var o in batch) { if (Has(o, "isFolder")) { string folderId = Text(o, "id"); string label = "📁  " + Text(o, "originalName"); var row = new Grid { Margin = new Thickness(0, 4, 0, 4) }; row.ColumnDefinitions.Add(new ColumnDefinition()); row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); var button = Btn(label, PanelBrush, null, false, HorizontalAlignment.Stretch, 34); button.HorizontalContentAlignment = HorizontalAlignment.Left; Grid.SetColumn(button, 0); row.Children.Add(button); button.Click += async (_, _) => await load!("personal:" + folderId); var remove = Btn("删除", RedBrush, Brushes.White, false, HorizontalAlignment.Left, 30); remove.Margin = new Thickness(8, 2, 0, 2); Grid.SetColumn(remove, 1); row.Children.Add(remove);
         remove.Click += async (_, _) => {
         if (MessageBox.Show(window, "确定将该文件夹移入回收站？（不会永久删除）" + label.Substring(3), "RalvaTor Gateway", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
                     remove.IsEnabled = false; notice.Text = "正在移入回收站…"; notice.Foreground = Brushes.SlateGray; int call = ++seq; int generation = epoch;
         try { await api!.CallJson<object>("DELETE", "/file/space/move", new (string, string)[] { ("id", folderId), ("isFolder", "1") }, null, window); if (client != api || generation != epoch) return; if (!closed) await load!("personal"); }
         catch (Exception ex) { if (closed || call != seq || generation != epoch) return; notice.Text = "操作未成功：" + ApiClient.DescribeError(ex); notice.Foreground = RedBrush; remove.IsEnabled = true; }
         }; rows.Children.Add(row); continue; }
-        long id = Int(o, "id"); bool selectedRow = picked.ContainsKey(id.ToString()); string state = selectedRow ? "✓  " : "□  "; string kind = File.IsSummary(this, Text(o, "originalName")) ? "📝" : File.Icon(this, Text(o, "originalName")); var file = Btn(state + kind + "  " + Text(o, "originalName"), null, null, false, HorizontalAlignment.Stretch, 36); file.HorizontalContentAlignment = HorizontalAlignment.Left; if (selectedRow) { file.BorderThickness = new Thickness(2); file.BorderBrush = Blue; file.FontWeight = FontWeights.SemiBold; } rows.Children.Add(file);
-        file.Click += (_, _) => { if (picked.Remove(id.ToString())) { file.Content = "□  " + kind + "  " + Text(o, "originalName"); file.BorderThickness = new Thickness(1); file.BorderBrush = BorderBrushC; file.FontWeight = FontWeights.Normal; } else { var item = new Dictionary<string, object?>(); string cat = Text(o, "storageCategory"); item["source"] = cat == "Shared" ? "shared" : "personal"; item["key"] = item["source"] + ":" + id; item["sourceFileId"] = id; item["displayName"] = Text(o, "originalName"); item["sizeBytes"] = Int(o, "fileSize"); item["mimeType"] = Text(o, "mimeType"); item["mediaType"] = Text(o, "mimeType").StartsWith("image/") ? "image" : Text(o, "mimeType").StartsWith("audio/") ? "audio" : Text(o, "mimeType").StartsWith("video/") ? "video" : "file"; item["extension"] = Text(o, "extension"); item["md5"] = Text(o, "md5"); item["durationSeconds"] = Dict(o, "durationSeconds") ? o["durationSeconds"] : null; item["dimensions"] = Dict(o, "dimensions") ? o["dimensions"] : null; item["docId"] = Dict(o, "docId") ? o["docId"] : null; item["kbId"] = Dict(o, "kbId") ? o["kbId"] : null; picked[id.ToString()] = item; file.Content = "✓  " + kind + "  " + Text(o, "originalName"); file.BorderThickness = new Thickness(2); file.BorderBrush = Blue; file.FontWeight = FontWeights.SemiBold; } selected.Text = "已选 {0} 个文件".Replace("{0}", picked.Count.ToString()); }; }
+        long id = Int(o, "id"); bool selectedRow = picked.ContainsKey(id.ToString()); string state = selectedRow ? "✓  " : "□  "; string kind = FileKinds.IsSummary(this, Text(o, "originalName")) ? "📝" : FileKinds.Icon(this, Text(o, "originalName")); var file = Btn(state + kind + "  " + Text(o, "originalName"), null, null, false, HorizontalAlignment.Stretch, 36); file.HorizontalContentAlignment = HorizontalAlignment.Left; if (selectedRow) { file.BorderThickness = new Thickness(2); file.BorderBrush = Blue; file.FontWeight = FontWeights.SemiBold; } rows.Children.Add(file);
+        file.Click += (_, _) => { if (picked.Remove(id.ToString())) { file.Content = "□  " + kind + "  " + Text(o, "originalName"); file.BorderThickness = new Thickness(1); file.BorderBrush = LineBrush; file.FontWeight = FontWeights.Normal; } else { var item = new Dictionary<string, object?>(); string cat = Text(o, "storageCategory"); item["source"] = cat == "Shared" ? "shared" : "personal"; item["key"] = item["source"] + ":" + id; item["sourceFileId"] = id; item["displayName"] = Text(o, "originalName"); item["sizeBytes"] = Int(o, "fileSize"); item["mimeType"] = Text(o, "mimeType"); item["mediaType"] = Text(o, "mimeType").StartsWith("image/") ? "image" : Text(o, "mimeType").StartsWith("audio/") ? "audio" : Text(o, "mimeType").StartsWith("video/") ? "video" : "file"; item["extension"] = Text(o, "extension"); item["md5"] = Text(o, "md5"); item["durationSeconds"] = Has(o, "durationSeconds") ? o["durationSeconds"] : null; item["dimensions"] = Has(o, "dimensions") ? o["dimensions"] : null; item["docId"] = Has(o, "docId") ? o["docId"] : null; item["kbId"] = Has(o, "kbId") ? o["kbId"] : null; picked[id.ToString()] = item; file.Content = "✓  " + kind + "  " + Text(o, "originalName"); file.BorderThickness = new Thickness(2); file.BorderBrush = Blue; file.FontWeight = FontWeights.SemiBold; } selected.Text = "已选 {0} 个文件".Replace("{0}", picked.Count.ToString()); }; }
         more = next > 0 && next != offset; offset = next; } }
         load = async way => {
         if (closed) return;
@@ -87,7 +85,7 @@ public sealed partial class MainWindow : Window
             window.Content = panel; window.ShowDialog(); return;
         }
         string session = Session ?? "", relative = FileHost.Strip(url) ?? "";
-        if (FileHost.Relative(ref relative)) { session = Api.Downloadable(url) == relative ? session : ""; url = Api.BinaryUrl(url); }
+        if (FileHost.Relative(ref relative)) { session = FileHost.Strip(url) == relative ? session : ""; url = ApiClient.BinaryUrl(url); }
         else session = "";
         url += "#aiod-preview-session=" + Uri.EscapeDataString(session);
         ApiClient? client = api;
@@ -99,7 +97,7 @@ public sealed partial class MainWindow : Window
         var image = new Image();
         var dock = new DockPanel(); panel.Children.Add(dock);
         var bar = new WrapPanel { Background = PanelBrush, Margin = new Thickness(0, 0, 0, 6) }; DockPanel.SetDock(bar, Dock.Top); dock.Children.Add(bar);
-        var viewer = new ScrollViewer { Background = BrushNamed("#F8FAFC"), BorderBrush = BorderBrushC, BorderThickness = new Thickness(1) };
+        var viewer = new ScrollViewer { Background = BrushNamed("#F8FAFC"), BorderBrush = LineBrush, BorderThickness = new Thickness(1) };
         Func<Task>? render = null;
         if (Config.ShowPreviewAnnotation) bar.Children.Add(Btn("添加批注", Blue, BrushNamed("white"), false, HorizontalAlignment.Left, 30, async () => { if (!valid() || current == null) throw new InvalidOperationException("请在对话中重新打开文件预览。"); if (rendering || sending) throw new InvalidOperationException("请等待当前操作完成。"); var uiImage = image.Source as BitmapSource; var text = viewer.Content as TextBox; string selectedText = text?.SelectedText ?? ""; if (uiImage == null && string.IsNullOrWhiteSpace(selectedText)) throw new InvalidOperationException("请等待页面显示，或先选中需要修改的文字。"); string note = Prompt("添加批注", "填写修改要求；当前页图片或选中文字将加入聊天草稿，不自动发送。", ""); if (note == null || !valid()) return; AddPreviewAnnotation(uiImage, PreviewAnnotation.Describe(downloadName, page, pdf != null, pdf != null ? null : selectedText, note)); Activate(); }));
         bar.Children.Add(Btn("下载安全副本", null, null, false, HorizontalAlignment.Left, 30, () => DownloadNamed(downloadUrl, downloadName)));
@@ -111,12 +109,12 @@ public sealed partial class MainWindow : Window
         pageText.Text = (page+1)+" / "+pdf.Count; label.Text = "完整文档预览 · 只渲染当前页"; viewer.ScrollToTop(); }
         catch (OperationCanceledException) {} catch (Exception error) { if (!closed) label.Text = "预览失败：" + error.Message; }
         finally { rendering = false; if (closed) { pdf?.Dispose(); pdf = null; } else { previous.IsEnabled = page != 0; next.IsEnabled = pdf != null && page + 1 < pdf.Count; } } };
-        if (File.IsPdf(url, downloadName))
+        if (FileKinds.IsPdf(url, downloadName))
         {
             try { pdf = await PdfPages.Open(url, client.HttpHandler, window, valid); panel.Children.Add(new TextBlock { Text="PDF 已临时加载到内存，结束后即清除；页跳转已停用。",Foreground=BrushNamed("#64748B"),Margin=new Thickness(0,0,0,8),Tag="sensitive" }); }
             catch(Exception error){ pdf=null; label.Text="PDF 不可预览："+error.Message; }
         }
-        else if (File.IsImage(url, downloadName))
+        else if (FileKinds.IsImage(url, downloadName))
         {
             byte[] bytes; string preview = Path.Combine(Path.GetTempPath(), "AiOffice-Image-" + Guid.NewGuid().ToString("N") + Path.GetExtension(downloadName).ToLowerInvariant());
             try { bytes = await client.GetBytes(url); if (!valid()) return; if (downloadName.ToLowerInvariant().EndsWith(".svg") || ImageFile.SupportedMagic(bytes)) { System.IO.File.WriteAllBytes(preview, bytes); if (!valid()) return; var bitmap = new BitmapImage(); bitmap.BeginInit(); bitmap.UriSource = new Uri(preview); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.Rotation = Config.Rotation switch { 90 => Rotation.Rotate90, 180 => Rotation.Rotate180, 270 => Rotation.Rotate270, _ => Rotation.Rotate0 }; bitmap.EndInit(); image.Source = bitmap; image.Width = 700 * zoom.Value / 100; viewer.Content = image; label.Text = "图片已预览"; }
@@ -124,12 +122,12 @@ public sealed partial class MainWindow : Window
         catch (Exception error) { label.Text = "图片预览失败：" + error.Message; }
         finally { try { System.IO.File.Delete(preview); } catch (IOException) { } }
         }
-        else if(File.IsHtmlText(url,downloadName))
+        else if(FileKinds.IsHtmlText(url,downloadName))
         {
             try { byte[] bytes=await client.GetBytes(url); if(!valid()) return; html=await HtmlPreview.Create(valid); if(!valid()||html==null) return; string path=Path.Combine(Path.GetTempPath(),"AiOffice-Web-"+Guid.NewGuid().ToString("N")+".html"); string text=StrictDecoding.Get().GetString(bytes).Replace("\uFEFF",""); var sanitize=new Regex("<script\\b[^>]*>.*?</script\\s*>|<iframe\\b[^>]*>.*?</iframe\\s*>|<object\\b[^>]*>.*?</object\\s*>|<embed[^>]*>|<base[^>]*>",RegexOptions.IgnoreCase | RegexOptions.Singleline); System.IO.File.WriteAllText(path, sanitize.Replace(text, ""), Encoding.UTF8); if(!valid()) return; await html.Open(path); if(!valid()) return; dock.Children.Add(html.View); label.Text="网页预览"; }
         catch(Exception error){ label.Text="网页预览失败："+error.Message; }
         }
-        else if(File.IsHtml(url,downloadName))
+        else if(FileKinds.IsHtml(url,downloadName))
         {
             try { html=await HtmlPreview.Create(valid); if(valid()&&html!=null&&await html.Open(url)){ dock.Children.Add(html.View); label.Text="网页预览"; } }
             catch(Exception error){ html?.Dispose(); html=null; label.Text="嵌入式预览不可用："+error.Message; }

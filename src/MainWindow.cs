@@ -133,7 +133,7 @@ public sealed partial class MainWindow:Window{
  }
  async Task RecognizeImage(){if(!localFiles.Any(f=>new[]{".png",".jpg",".jpeg",".webp",".gif"}.Contains(Path.GetExtension(f).ToLowerInvariant()))){Status("请先添加图片。OCR 只处理图片文字。");return;}
   if(operation!=null)operation.Cancel();var mine=operation=new CancellationTokenSource();int generation=viewEpoch;if(Environment.OSVersion.Version.Major<10){Status("此电脑不支持 Windows 10/11 自带 OCR。请选择“分析图片”发送原图。");return;}
-  if(current==null){current=Json.D((await api!.Post<Dictionary<string,object?>>("/api/conversations",new(){["title"]="新对话",["chatType"]="qa"}))["conversation"]);if(generation!=viewEpoch||mine.IsCancellationRequested)return;Add(current);}
+  if(current==null){current=Json.D((await api!.Post<Dictionary<string,object?>>("/api/conversations",new(){["title"]="新对话",["chatType"]="qa"}))["conversation"]);if(generation!=viewEpoch||mine.IsCancellationRequested)return;AddConversation(current);}
   string id=Json.S(current!,"id","");var paths=localFiles.Where(f=>new[]{".png",".jpg",".jpeg",".webp",".gif"}.Contains(Path.GetExtension(f).ToLowerInvariant())).ToArray();
   string tool="";
   MessageParts? message=null;
@@ -149,7 +149,7 @@ public sealed partial class MainWindow:Window{
    var editor=new TextBox{Text=ocrText,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MaxHeight=300,Margin=new Thickness(0,10,0,0)};
    message.Value.Text.Text="";message.Value.Panel.Children.Insert(0,editor);message.Value.Panel.Children.Insert(1,new TextBlock{Text="OCR 是可选操作，不会自动上传图片或占用 +1 次数。提取的文字可校对、追问，并在你需要时点击 + 打开上传对话框（之后才进行上传与转换并从 +1 扣次数）。若要让 AI 编辑图片，请重新添加图片后选择“分析图片”。",FontSize=12,Foreground=Brushes.SlateGray,TextWrapping=TextWrapping.Wrap});
    details.Children.Insert(0,Btn("使用此文本",Blue,Brushes.White,async()=>{input.Text=string.IsNullOrWhiteSpace(input.Text)?editor.Text:input.Text.TrimEnd()+"\n"+editor.Text;Status("OCR 文本已填入输入框。需要使用 +1 上传时请再点 + 确认。");}));
-   details.Children.Insert(1,Btn("+1 上传…",Blue,Brushes.White,async()=>{if(generation!=viewEpoch)return;var hadTarget=current!=null;bool done=await UploadPrompt(editor.Text,true);if(!done)return;var target=current;if(hadTarget||target==null)return;string newId=Json.S(target,"id","");localGrants[newId]=new LocalAccess(grant.Mode,grant.Root);localFiles.Clear();localFiles.AddRange(paths);UpdateFiles();if(api==null)throw new InvalidOperationException("登录已失效，请重新登录");await Detail(newId,api);}));
+   details.Children.Insert(1,Btn("+1 上传…",Blue,Brushes.White,async()=>{if(generation!=viewEpoch)return;var hadTarget=current!=null;bool done=await UploadPrompt(editor.Text,true);if(!done)return;var target=current;if(hadTarget||target==null)return;string newId=Json.S(target,"id","");localGrants[newId]=new LocalAccess(grant.Mode,grant.Root);localFiles.Clear();localFiles.AddRange(paths);UpdateFiles();if(api==null)throw new InvalidOperationException("登录已失效，请重新登录");await SelectConversation(newId,api);}));
    details.Children.Insert(2,Btn("丢弃",Brushes.LightGray,Brushes.Black,async()=>MessageBox.Show("已丢弃，未扣除 +1 次数。",DisplayName)));
    localFiles.Clear();UpdateFiles();Status("OCR 内容已插入。需要追问或修改时可直接编辑后发送；需要 AI 编辑图片时请添加原图并选择“脚本或命令”。");
   }catch(OperationCanceledException){Status("已停止。未确认上传的 OCR 文字不会进入上下文、服务器或 +1 次数。");}
