@@ -69,15 +69,15 @@ namespace ObmeTia
                 var instance = Guid.NewGuid().ToString("N");
                 var resume = Path.Combine(directory, "恢复下载.bin");
                 File.WriteAllBytes(Path.Combine(directory, ".solrimex-" + instance + ".part"), content.Take(12345).ToArray());
-                using (var c2 = new ApiClient(origin))
+                using (var second = new ApiClient(origin))
                 {
-                    await c2.PostAsync("/api/login", new { username = Environment.GetEnvironmentVariable("RALVATOR_CHECK_USER"), password = Environment.GetEnvironmentVariable("RALVATOR_CHECK_PASSWORD") });
-                    await c2.DownloadAsync("/api/transfers/" + gdId + "/download", resume, null, CancellationToken.None, Json.S(gdMeta, "sha256", ""), instance);
+                    await second.PostAsync("/api/login", new { username = Environment.GetEnvironmentVariable("RALVATOR_CHECK_USER"), password = Environment.GetEnvironmentVariable("RALVATOR_CHECK_PASSWORD") });
+                    await second.DownloadAsync("/api/transfers/" + gdId + "/download", resume, null, CancellationToken.None, Json.S(gdMeta, "sha256", ""), instance);
                 }
                 if (!content.SequenceEqual(File.ReadAllBytes(resume))) throw new Exception("跨实例续传内容不一致");
                 results.Add("重新登录后从本机临时分片恢复下载并校验内容");
-                var b2 = await client.GetAsync("/api/transfer-library?scope=private");
-                var gdFile = Json.A(b2, "files").Select(Json.D).First(x => Json.S(x, "id", "") == gdId);
+                var library = await client.GetAsync("/api/transfer-library?scope=private");
+                var gdFile = Json.A(library, "files").Select(Json.D).First(x => Json.S(x, "id", "") == gdId);
                 await client.PostAsync("/api/transfer-library/" + gdId + "/manage", new { action = "rename", name = "已重命名.bin", revision = Json.L(gdFile, "revision", 0) });
                 results.Add("文件管理重命名");
                 await client.GetAsync("/api/tasks");

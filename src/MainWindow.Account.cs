@@ -108,8 +108,8 @@ namespace ObmeTia
         private async Task ShareFile(string id)
         {
             var share = await api.PostAsync("/api/transfers/" + id + "/share", new { days = 7 });
-            var sf = Json.D(share["file"]);
-            string url = UriSafety.SameOrigin(api.Origin, Json.S(sf, "shareUrl", "")).AbsoluteUri;
+            var file = Json.D(share["file"]);
+            string url = UriSafety.SameOrigin(api.Origin, Json.S(file, "shareUrl", "")).AbsoluteUri;
             var w = PanelWindow("外部分享 · 7天有效", out var panel);
             w.Height = 260;
             panel.Children.Add(new TextBox { Text = url, IsReadOnly = true, TextWrapping = TextWrapping.Wrap });

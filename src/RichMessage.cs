@@ -138,9 +138,9 @@ namespace ObmeTia
             {
                 if(formula.Length>4000)throw new InvalidOperationException();
                 var tex=WpfMath.Parsers.WpfTeXFormulaParser.Instance.Parse(formula);
-                var psd=WpfMath.Extensions.RenderToPng(tex,60,0,0,"Arial");var bi=new System.Windows.Media.Imaging.BitmapImage();
-                using(var mem=new MemoryStream(psd)){bi.BeginInit();bi.CacheOption=System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;bi.StreamSource=mem;bi.EndInit();bi.Freeze();}
-                return new Image{Source=bi,Width=bi.Width/3,Height=bi.Height/3,Stretch=Stretch.Uniform,StretchDirection=StretchDirection.DownOnly,HorizontalAlignment=HorizontalAlignment.Left,Margin=new Thickness(3),ToolTip=formula};
+                var png=WpfMath.Extensions.RenderToPng(tex,60,0,0,"Arial");var bitmap=new System.Windows.Media.Imaging.BitmapImage();
+                using(var mem=new MemoryStream(png)){bitmap.BeginInit();bitmap.CacheOption=System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;bitmap.StreamSource=mem;bitmap.EndInit();bitmap.Freeze();}
+                return new Image{Source=bitmap,Width=bitmap.Width/3,Height=bitmap.Height/3,Stretch=Stretch.Uniform,StretchDirection=StretchDirection.DownOnly,HorizontalAlignment=HorizontalAlignment.Left,Margin=new Thickness(3),ToolTip=formula};
             }
             catch{return new TextBox{Text=formula,IsReadOnly=true,TextWrapping=TextWrapping.Wrap,BorderThickness=new Thickness(0),ToolTip="此公式暂不支持排版，保留原文"};}
         }
