@@ -16,9 +16,8 @@ namespace ObmeTia
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             Origin = origin;
-            var h = new HttpClientHandler { CookieContainer = cookies, UseCookies = true, AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
-            handler = h;
-            client = new HttpClient(h) { Timeout = TimeSpan.FromMinutes(5) };
+            handler = new HttpClientHandler { CookieContainer = cookies, UseCookies = true, AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
+            client = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(5) };
             client.DefaultRequestHeaders.UserAgent.ParseAdd("Solrimex-Desktop/0.4.3");
         }
 
@@ -256,8 +255,7 @@ namespace ObmeTia
                                 }
                                 else
                                 {
-                                    start = 0; long length = response.Content.Headers.ContentLength ?? -1;
-                                    expected = length;
+                                    start = 0; expected = response.Content.Headers.ContentLength ?? -1;
                                 }
                                 string root = System.IO.Path.GetPathRoot(parent);
                                 if (expected >= 0 && !root.StartsWith(@"\\") && new System.IO.DriveInfo(root).AvailableFreeSpace < expected - start + 16 * 1048576L) throw new System.IO.IOException("本机磁盘可用空间不足");

@@ -52,7 +52,7 @@ namespace ObmeTia { public sealed partial class MainWindow : Window {
         }
 
         async Task Compatibility() { ShowData("兼容性检查", await api.PostAsync("/api/compatibility/check", new { })); }
-        async Task Status() { var d = await api.GetAsync("/api/provider-status"); var data = d; var w = PanelWindow("服务与剩余额度", out var panel);
+        async Task Status() { var data = await api.GetAsync("/api/provider-status"); var w = PanelWindow("服务与剩余额度", out var panel);
             panel.Children.Add(T("套餐：" + Json.S(data,"planType"), 18, FontWeights.SemiBold));
             foreach (var l in Json.A(data,"limits")) { var m = Json.D(l); panel.Children.Add(T($"{Json.L(m,"windowDurationMins")/60.0} 小时窗口 · 剩余 {Json.L(m,"remainingPercent")}%", 16)); }
             if (Json.A(data,"limits").Length == 0) panel.Children.Add(T("暂未返回额度信息", 16)); w.ShowDialog(); }

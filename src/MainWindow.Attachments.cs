@@ -164,11 +164,11 @@ public sealed partial class MainWindow : Window
         TextBlock selectedLabel = T("已选 0 个文件", 13.0, FontWeights.Normal, Brushes.SlateGray, 0, 0, 0, 0);
         selectedLabel.VerticalAlignment = VerticalAlignment.Center;
         confirm.Children.Add(selectedLabel);
-        Button cancelButton = SmallButton("取消", new RoutedEventHandler((object sender, RoutedEventArgs e) => dialog.Close())); cancelButton.Margin = new Thickness(8, 0, 0, 0);
+        Button cancelButton = SmallButton("取消", (sender, e) => dialog.Close()); cancelButton.Margin = new Thickness(8, 0, 0, 0);
         confirm.Children.Add(cancelButton);
         Dictionary<string, Dictionary<string, object>> picked = new(StringComparer.Ordinal);
         bool closed = false;
-        Button addButton = SmallButton("添加", new RoutedEventHandler((object sender, RoutedEventArgs e) =>
+        Button addButton = SmallButton("添加", (sender, e) =>
         {
             if (api != client || epoch != viewEpoch || sending)
             {
@@ -180,7 +180,7 @@ public sealed partial class MainWindow : Window
                     attachedTransfers.Add(file);
             UpdateFiles();
             dialog.Close();
-        })); addButton.Margin = new Thickness(8, 0, 0, 0);
+        }); addButton.Margin = new Thickness(8, 0, 0, 0);
         confirm.Children.Add(addButton);
         TextBlock notice = T("正在加载…", 12.0, FontWeights.Normal, Brushes.SlateGray, 0, 12, 0, 0);
         DockPanel.SetDock(notice, Dock.Bottom);

@@ -19,10 +19,9 @@ namespace ObmeTia
 
         private async Task ShowRunningTasks()
         {
-            Window w = null;
             var data = await api.GetAsync("/api/tasks");
 
-            w = new Window
+            var w = new Window
             {
                 Owner = this,
                 Title = "运行中的任务",

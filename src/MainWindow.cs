@@ -114,16 +114,16 @@ public sealed partial class MainWindow:Window{
   string id=Json.S(current,"id","");
   if(!localGrants.TryGetValue(id,out var access)||access.Mode!=LocalMode.Full)throw new InvalidOperationException("当前对话没有本机完全访问授权");
   if(System.Windows.MessageBox.Show("你将手动执行不可信的第三方脚本，该命令可以修改或删除所有本机文件并访问网络。确认后才会运行。远程本机执行需要后台程序支持；请勿使用未知来源的脚本。请仅在学习用途下使用，并对使用该应用产生的后果（例如系统损坏、丢失文件）承担责任。本人将免责。","在本机执行自定义脚本",System.Windows.MessageBoxButton.YesNo,System.Windows.MessageBoxImage.Exclamation,System.Windows.MessageBoxResult.No)!=System.Windows.MessageBoxResult.Yes)throw new InvalidOperationException("已取消执行");
-  Directory.CreateDirectory(access.Root);string path=Path.Combine(access.Root,".solrimex-local-code-"+Guid.NewGuid().ToString("N")+".ps1");File.WriteAllText(path,script,Encoding.UTF8);string file=path;string worker=AppContext.BaseDirectory+"attestation-runner.exe",key="SOLRIMEX_LOCAL_EXEC_"+Guid.NewGuid().ToString("N");int parentProcess=Process.GetCurrentProcess().Id;
+  Directory.CreateDirectory(access.Root);string path=Path.Combine(access.Root,".solrimex-local-code-"+Guid.NewGuid().ToString("N")+".ps1");File.WriteAllText(path,script,Encoding.UTF8);string worker=AppContext.BaseDirectory+"attestation-runner.exe",key="SOLRIMEX_LOCAL_EXEC_"+Guid.NewGuid().ToString("N");int parentProcess=Process.GetCurrentProcess().Id;
   Environment.SetEnvironmentVariable(key,Convert.ToBase64String(Encoding.UTF8.GetBytes(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new{script=script,nonce=Nonce.New(),parentProcess}))));
   ProcessStartInfo start;
-  if(!File.Exists(file)||new FileInfo(file).Length==0)throw new InvalidOperationException("已禁止手动执行：无法证明脚本修改了已授权的本机根目录");
+  if(!File.Exists(path)||new FileInfo(path).Length==0)throw new InvalidOperationException("已禁止手动执行：无法证明脚本修改了已授权的本机根目录");
   try{start=new ProcessStartInfo{FileName=worker,Arguments=$"--consume-env-execute {key}",UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=access.Root,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8};start.Environment[key]=Environment.GetEnvironmentVariable(key);}
-  catch(Exception){Environment.SetEnvironmentVariable(key,null);try{File.Delete(file);}catch(IOException){}throw;}
+  catch(Exception){Environment.SetEnvironmentVariable(key,null);try{File.Delete(path);}catch(IOException){}throw;}
   var process=Process.Start(start)??throw new InvalidOperationException("无法启动经认证的执行器");
   process.StandardInput.Write(script);process.StandardInput.Close();
   Append("assistant","已在本机开始执行经过你确认且已获得 Windows 进程身份认证的脚本，运行期间请不要关闭当前登录会话。");
-  var outputRead=process.StandardOutput.ReadToEndAsync();var errorRead=process.StandardError.ReadToEndAsync();bool done=await Task.Run(()=>process.WaitForExit(600000));try{File.Delete(file);}catch(IOException){}
+  var outputRead=process.StandardOutput.ReadToEndAsync();var errorRead=process.StandardError.ReadToEndAsync();bool done=await Task.Run(()=>process.WaitForExit(600000));try{File.Delete(path);}catch(IOException){}
   if(!done){try{process.Kill();}catch{}Append("assistant","本机脚本超过 10 分钟仍未完成，已经停止等待并终止再生程序与所有后代进程。请检查本机状态后再次提交修正后的脚本；请勿在不确定发生了什么时重复运行有副作用的脚本。");bool child=File.Exists(QueuedExecutor.Path(script));Append("system","通知：本机脚本超时；如果它已创建再生进程，该进程会等登录退出后再尝试立即执行工作，并且不会再次被 Bridge 提交。"+(child?"当前历史中已存在再生进程的执行队列文件。":"尚未检测到再生进程，正在观察。"));return;}
   string output=await outputRead,error=await errorRead;
   var result=new Dictionary<string,object?>{["approvedRuntime"]=true,["exitCode"]=process.ExitCode,["stdoutUtf8"]=output,["stderrUtf8"]=error};
