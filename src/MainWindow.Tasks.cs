@@ -131,7 +131,7 @@ namespace ObmeTia
       if(epoch!=viewEpoch || !ReferenceEquals(client,api))return;
       messages.Children.Clear();
       foreach(var raw in Json.A(response,"messages"))AddMessage(Json.D(raw));
-      // 详见 answer_structure.md 四.1：消息生成下一帧 Layout 没跑完，同步滚会差几行文本。
+      // 消息生成下一帧 Layout 没跑完，同步滚会差几行文本。
       await Dispatcher.InvokeAsync(()=>
       {
         if(epoch!=viewEpoch || !ReferenceEquals(client,api))return;
