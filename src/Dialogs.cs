@@ -54,7 +54,7 @@ namespace ObmeTia
 
     internal static class BatchPickerDlg
     {
-        internal static string PickerLabels = "";
+        internal static string Subtitle = "";
 
         /// <summary>勾选要随消息发送的中转文件；取消时保持原有选择。</summary>
         internal static List<Dictionary<string, object>> ChooseTransfers(Window owner, List<Dictionary<string, object>> files, Dictionary<string, object> tunnel, List<Dictionary<string, object>> attached)
@@ -63,7 +63,7 @@ namespace ObmeTia
             var window = new Window { Owner = owner, Title = "选择中转文件", Width = 520, Height = 500, WindowStartupLocation = WindowStartupLocation.CenterOwner }; Theme.Apply(window);
             var layout = new DockPanel { Margin = new Thickness(20) }; window.Content = layout;
             var header = new StackPanel(); DockPanel.SetDock(header, Dock.Top); layout.Children.Add(header);
-            header.Children.Add(new TextBlock { Text = PickerLabels, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.SlateGray });
+            header.Children.Add(new TextBlock { Text = Subtitle, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.SlateGray });
             if (tunnel != null) header.Children.Add(new TextBlock { Text = "中转节点：" + Json.S(tunnel, "name", Json.S(tunnel, "id", "")), Foreground = Brushes.SlateGray, Margin = new Thickness(0, 6, 0, 10) });
             bool confirmed = false;
             var done = new Button { Content = "确定", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };

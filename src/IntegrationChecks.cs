@@ -55,12 +55,10 @@ namespace ObmeTia
                 var content = new byte[1200105]; new Random(1234).NextBytes(content);
                 var path = Path.Combine(directory, "中文上传.bin"); File.WriteAllBytes(path, content);
                 var upload = await client.UploadFileAsync(path, null, CancellationToken.None, false, null);
-                var uploadRoot = Json.D(upload);
-                if (String.IsNullOrEmpty(Json.S(uploadRoot, "uploadId", ""))) throw new Exception("附件上传错误");
+                if (String.IsNullOrEmpty(Json.S(upload, "uploadId", ""))) throw new Exception("附件上传错误");
                 results.Add("聊天附件分片上传");
                 var gdUpload = await client.UploadFileAsync(path, null, CancellationToken.None, true, "测试目录/中文上传.bin");
-                var gdRoot = Json.D(gdUpload);
-                var gdMeta = Json.D(gdRoot["file"]);
+                var gdMeta = Json.D(gdUpload["file"]);
                 var gdId = Json.S(gdMeta, "id", "");
                 var download = Path.Combine(directory, "中文下载.bin");
                 await client.DownloadAsync("/api/transfers/" + gdId + "/download", download, null, CancellationToken.None, null, null);

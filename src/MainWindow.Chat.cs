@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window
         if (epoch != listEpoch) return;
         var loaded = Json.A(body, "data").Select(Json.D).ToList();
         var tunnel = Json.O(body, "tunnel");
-        BatchPickerDlg.PickerLabels = L("transferPanelSubtitle", "查看此设备附带的本地文件和中转文件");
+        BatchPickerDlg.Subtitle = L("transferPanelSubtitle", "查看此设备附带的本地文件和中转文件");
         var selected = BatchPickerDlg.ChooseTransfers(this, loaded, tunnel, attachedTransfers).ToDictionary(x => Json.S(x, "id"));
         var stillLoaded = loaded.Select(f => Json.S(f, "id")).Intersect(attachedTransfers.Select(t => Json.S(t, "id")));
         attachedTransfers = loaded.Where(f => selected.ContainsKey(Json.S(f, "id")))

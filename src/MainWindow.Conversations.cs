@@ -15,7 +15,7 @@ namespace ObmeTia {
       loggingIn=true; login.IsEnabled=false; loginError.Text="正在登录…";
       try {
         try {
-          var origin=UriSafety.ParseOrigin(Convert.ToString(server.Text));
+          var origin=UriSafety.ParseOrigin(server.Text);
           if(api!=null)api.Dispose();
           api=new ApiClient(origin);
           await api.PostAsync("/api/login", new Dictionary<string,object>{{"username",username.Text.Trim()},{"password",password.Password}});

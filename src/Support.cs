@@ -30,15 +30,15 @@ namespace ObmeTia
             Resources["SolrimexIcon"] = blank;
         }
 
-        internal Task ResumeNativeSession()
+        internal Task ToggleNativeSession()
         {
             var session = NativeAgent.CurrentSession;
-            if (session != null) session.IsClosed = !session.IsClosed;
+            if (session != null) session.IsPaused = !session.IsPaused;
             return Task.CompletedTask;
         }
     }
 
-    internal sealed class NativeSession { internal bool IsClosed { get; set; } }
+    internal sealed class NativeSession { internal bool IsPaused { get; set; } }
 
     /// <summary>当前窗口的本机 Codex 会话；没有会话时为 null。</summary>
     internal static class NativeAgent
