@@ -78,11 +78,11 @@ public sealed partial class MainWindow:Window{
  Task WatchLocal(string id,ApiClient client,LocalAccess grant,CancellationTokenSource cancel)=>LocalSessionWatch.Run(token=>CheckLocalLogin(client,token),cancel,3000);
  void RevokeLocal(){if(localRun!=null)localRun.Cancel();localGrants.Clear();}
  bool SameLocal(string id,ApiClient client,LocalAccess grant)=>ReferenceEquals(api,client)&&current!=null&&Json.S(current,"id","")==id&&localGrants.TryGetValue(id,out var live)&&ReferenceEquals(live,grant);
- Task LocalPermissions(){if(current==null){Status("请先选择对话。本机授权按对话保存，仅本次登录有效。");return Task.CompletedTask;}var client=api!;var id=Json.S(current,"id","");localGrants.TryGetValue(id,out var current0);
+ Task LocalPermissions(){if(current==null){Status("请先选择对话。本机授权按对话保存，仅本次登录有效。");return Task.CompletedTask;}var client=api!;var id=Json.S(current,"id","");localGrants.TryGetValue(id,out var saved);
   var w=PanelWindow("本机权限 · "+Environment.MachineName,out var panel);w.Height=620;
   panel.Children.Add(T("本机访问授权",18,FontWeights.SemiBold));
-  var mode=Choice(panel,"权限",new[]{"关闭","指定文件夹只读","指定文件夹读写","完全访问（含网络和命令）"},new[]{"0","1","2","3"},current0==null?"0":((int)current0.Mode).ToString());
-  var rootPath=new TextBox{Text=current0==null?"":current0.Root,IsReadOnly=true,Margin=new Thickness(0,12,0,8)};panel.Children.Add(rootPath);
+  var mode=Choice(panel,"权限",new[]{"关闭","指定文件夹只读","指定文件夹读写","完全访问（含网络和命令）"},new[]{"0","1","2","3"},saved==null?"0":((int)saved.Mode).ToString());
+  var rootPath=new TextBox{Text=saved==null?"":saved.Root,IsReadOnly=true,Margin=new Thickness(0,12,0,8)};panel.Children.Add(rootPath);
   panel.Children.Add(ActionButton("选择本机文件夹",()=>{using var dialog=new System.Windows.Forms.FolderBrowserDialog();if(dialog.ShowDialog()==System.Windows.Forms.DialogResult.OK)rootPath.Text=dialog.SelectedPath;return Task.CompletedTask;}));
   panel.Children.Add(T("只读/目录读写：使用下面的文本查看与编辑器，不执行脚本。完全访问：可手动确认运行 AI 回复中的 PowerShell，命令可访问本机文件和网络，不会请求管理员提权。授权不会自动上传文件或发送执行结果。",14,color:Brushes.SlateGray,top:14,bottom:14));
   panel.Children.Add(ActionButton("保存权限",()=>{if(!ReferenceEquals(api,client)||current==null||Json.S(current,"id","")!=id)throw new InvalidOperationException("对话已切换，请重新授权。");var access=(LocalMode)int.Parse(SelectedTag(mode));if(access==LocalMode.Full&&MessageBox.Show(w,"完全访问允许经你逐次确认的脚本修改、删除本机文件及使用网络。是否授权当前对话？","完全访问",MessageBoxButton.YesNo,MessageBoxImage.Warning)!=MessageBoxResult.Yes)return Task.CompletedTask;var grant=new LocalAccess(access,rootPath.Text);localRun?.Cancel();localGrants[id]=grant;

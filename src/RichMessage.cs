@@ -75,15 +75,15 @@ namespace ObmeTia
                     while(i+1<lines.Length&&Regex.IsMatch(lines[i+1].TrimStart(),@"^(?:\\(?:times|cdot|div|leq|geq)\b|[=+])"))line+=" "+lines[++i].Trim();
                     document.Blocks.Add(new BlockUIContainer(MathView(line))); continue;
                 }
-                var p2=new Paragraph{Margin=new Thickness(0,3,0,9)};
+                var block=new Paragraph{Margin=new Thickness(0,3,0,9)};
                 var heading=Regex.Match(line,@"^(#{1,6})\s+(.+)$");
                 if(heading.Success)
                 {
-                    p2.FontSize=25-heading.Groups[1].Length*1.5;p2.FontWeight=FontWeights.SemiBold;line=heading.Groups[2].Value;if(Regex.IsMatch(line,@"^\\text\{[^{}]*\}$"))line=ReadableMath(line);headings.Add(p2);
+                    block.FontSize=25-heading.Groups[1].Length*1.5;block.FontWeight=FontWeights.SemiBold;line=heading.Groups[2].Value;if(Regex.IsMatch(line,@"^\\text\{[^{}]*\}$"))line=ReadableMath(line);headings.Add(block);
                 }
                 else if(Regex.IsMatch(line,@"^\s*[-*+]\s+"))line=Regex.Replace(line,@"^\s*[-*+]\s+","•  ");
-                else if(line.StartsWith("> ")){line=line.Substring(2);p2.Foreground=Brushes.SlateGray;p2.BorderBrush=Brushes.LightSteelBlue;p2.BorderThickness=new Thickness(3,0,0,0);p2.Padding=new Thickness(10,0,0,0);}
-                InlineText(p2,line);document.Blocks.Add(p2);
+                else if(line.StartsWith("> ")){line=line.Substring(2);block.Foreground=Brushes.SlateGray;block.BorderBrush=Brushes.LightSteelBlue;block.BorderThickness=new Thickness(3,0,0,0);block.Padding=new Thickness(10,0,0,0);}
+                InlineText(block,line);document.Blocks.Add(block);
             }
             if(headings.Count>=3)
             {
