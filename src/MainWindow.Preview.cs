@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
         }
         else if(FileKinds.IsHtmlText(url,downloadName))
         {
-            try { byte[] bytes=await client.GetBytes(url); if(!valid()) return; html=await HtmlPreview.Create(valid); if(!valid()||html==null) return; string path=Path.Combine(Path.GetTempPath(),"AiOffice-Web-"+Guid.NewGuid().ToString("N")+".html"); string text=StrictDecoding.Get().GetString(bytes).Replace("\uFEFF",""); var sanitize=new Regex("<script\\b[^>]*>.*?</script\\s*>|<iframe\\b[^>]*>.*?</iframe\\s*>|<object\\b[^>]*>.*?</object\\s*>|<embed[^>]*>|<base[^>]*>",RegexOptions.IgnoreCase | RegexOptions.Singleline); System.IO.File.WriteAllText(path, sanitize.Replace(text, ""), Encoding.UTF8); if(!valid()) return; await html.Open(path); if(!valid()) return; dock.Children.Add(html.View); label.Text="网页预览"; }
+            try { byte[] bytes=await client.GetBytes(url); if(!valid()) return; html=await HtmlPreview.Create(valid); if(!valid()||html==null) return; string path=Path.Combine(Path.GetTempPath(),"AiOffice-Web-"+Guid.NewGuid().ToString("N")+".html"); string text=new UTF8Encoding(false, true).GetString(bytes).Replace("\uFEFF",""); var sanitize=new Regex("<script\\b[^>]*>.*?</script\\s*>|<iframe\\b[^>]*>.*?</iframe\\s*>|<object\\b[^>]*>.*?</object\\s*>|<embed[^>]*>|<base[^>]*>",RegexOptions.IgnoreCase | RegexOptions.Singleline); System.IO.File.WriteAllText(path, sanitize.Replace(text, ""), Encoding.UTF8); if(!valid()) return; await html.Open(path); if(!valid()) return; dock.Children.Add(html.View); label.Text="网页预览"; }
         catch(Exception error){ label.Text="网页预览失败："+error.Message; }
         }
         else if(FileKinds.IsHtml(url,downloadName))

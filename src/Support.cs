@@ -115,12 +115,6 @@ namespace ObmeTia
             Encoding.ASCII.GetString(b, 0, 4) == "RIFF" && Encoding.ASCII.GetString(b, 8, 4) == "WEBP");
     }
 
-    internal static class StrictDecoding
-    {
-        /// <summary>不替换非法字节：编码不是 UTF-8 时直接报错，而不是显示乱码。</summary>
-        internal static Encoding Get() => new UTF8Encoding(false, true);
-    }
-
     internal static class Nonce
     {
         internal static string New()
